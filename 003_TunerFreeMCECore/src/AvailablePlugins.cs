@@ -64,10 +64,14 @@ namespace TunerFreeMCECore
                     System.IO.Directory.CreateDirectory(fileDir);
 
                 availablePluginsListStream = File.Create(availablePluginsFile);
-                FileSecurity fSec = File.GetAccessControl(availablePluginsFile);
-                fSec.AddAccessRule(new FileSystemAccessRule("Users",
-                                       FileSystemRights.FullControl, AccessControlType.Allow));
-                File.SetAccessControl(availablePluginsFile, fSec);
+                try
+                {
+                    FileSecurity fSec = File.GetAccessControl(availablePluginsFile);
+                    fSec.AddAccessRule(new FileSystemAccessRule("Users",
+                                           FileSystemRights.FullControl, AccessControlType.Allow));
+                    File.SetAccessControl(availablePluginsFile, fSec);
+                }
+                catch (PlatformNotSupportedException) { } // no Users group to grant to here
             }
 
             XmlSerializer listSerializer = new XmlSerializer(typeof(List<AvailablePlugin>));
@@ -201,7 +205,7 @@ namespace TunerFreeMCECore
                 System.IO.Directory.CreateDirectory(tDir);
             wc.DownloadFile(DownloadURL, fName);
 
-            System.Diagnostics.ProcessStartInfo pr = new System.Diagnostics.ProcessStartInfo("\"" + prefs.installedDirectory.Substring(7) + "unzip.exe\"");
+            System.Diagnostics.ProcessStartInfo pr = new System.Diagnostics.ProcessStartInfo(prefs.installedDirectory.Substring(7) + "unzip.exe");
             pr.CreateNoWindow = true;
             string args = "-o ";
             if (fName.IndexOf(' ') != -1)
@@ -217,7 +221,7 @@ namespace TunerFreeMCECore
             {
                 args = args + " " + tDir;
             }
-            pr.Arguments = args;
+            pr.Arguments = args.Replace('\\', '/'); // Mono reads a backslash in arguments as an escape
             prefs.LogToFile("extracting:" + args);
             pr.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
 

@@ -111,9 +111,13 @@ namespace TunerFreeMCECore
       {
         // A new file is given FullControl for Users, so other accounts can rewrite it later.
         stream = File.Create(downloadedFile);
-        FileSecurity fSecurity = File.GetAccessControl(downloadedFile);
-        fSecurity.AddAccessRule(new FileSystemAccessRule("Users", FileSystemRights.FullControl, AccessControlType.Allow));
-        File.SetAccessControl(downloadedFile, fSecurity);
+        try
+        {
+            FileSecurity fSecurity = File.GetAccessControl(downloadedFile);
+            fSecurity.AddAccessRule(new FileSystemAccessRule("Users", FileSystemRights.FullControl, AccessControlType.Allow));
+            File.SetAccessControl(downloadedFile, fSecurity);
+        }
+        catch (PlatformNotSupportedException) { } // no Users group to grant to here
       }
       XmlSerializer serializer = new XmlSerializer(typeof(List<DownloadedProgram>));
       serializer.Serialize(stream, downloadedPrograms);

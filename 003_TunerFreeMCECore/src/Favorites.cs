@@ -108,9 +108,13 @@ namespace TunerFreeMCECore
                 // The first write creates both folder levels. It then gives the local "Users"
                 // group full control, so other accounts on the machine can update the same file.
                 programTime = File.Create(watchedFile);
-                FileSecurity fSecurity = File.GetAccessControl(watchedFile);
-                fSecurity.AddAccessRule(new FileSystemAccessRule("Users", FileSystemRights.FullControl, AccessControlType.Allow));
-                System.IO.File.SetAccessControl(watchedFile, fSecurity);
+                try
+                {
+                    FileSecurity fSecurity = File.GetAccessControl(watchedFile);
+                    fSecurity.AddAccessRule(new FileSystemAccessRule("Users", FileSystemRights.FullControl, AccessControlType.Allow));
+                    System.IO.File.SetAccessControl(watchedFile, fSecurity);
+                }
+                catch (PlatformNotSupportedException) { } // no Users group to grant to here
             }
 
 
@@ -192,9 +196,13 @@ namespace TunerFreeMCECore
                 directory += "\\TunerFreeMCE";
                 if (!System.IO.Directory.Exists(directory)) System.IO.Directory.CreateDirectory(directory);
                 programTime = File.Create(addedFile);
-                FileSecurity fSecurity = File.GetAccessControl(addedFile);
-                fSecurity.AddAccessRule(new FileSystemAccessRule("Users", FileSystemRights.FullControl, AccessControlType.Allow));
-                System.IO.File.SetAccessControl(addedFile, fSecurity);
+                try
+                {
+                    FileSecurity fSecurity = File.GetAccessControl(addedFile);
+                    fSecurity.AddAccessRule(new FileSystemAccessRule("Users", FileSystemRights.FullControl, AccessControlType.Allow));
+                    System.IO.File.SetAccessControl(addedFile, fSecurity);
+                }
+                catch (PlatformNotSupportedException) { } // no Users group to grant to here
             }
 
 
@@ -271,9 +279,13 @@ namespace TunerFreeMCECore
                 directory += "\\TunerFreeMCE";
                 if (!System.IO.Directory.Exists(directory)) System.IO.Directory.CreateDirectory(directory);
                 programTime = File.Create(blockedFile);
-                FileSecurity fSecurity = File.GetAccessControl(blockedFile);
-                fSecurity.AddAccessRule(new FileSystemAccessRule("Users", FileSystemRights.FullControl, AccessControlType.Allow));
-                System.IO.File.SetAccessControl(blockedFile, fSecurity);
+                try
+                {
+                    FileSecurity fSecurity = File.GetAccessControl(blockedFile);
+                    fSecurity.AddAccessRule(new FileSystemAccessRule("Users", FileSystemRights.FullControl, AccessControlType.Allow));
+                    System.IO.File.SetAccessControl(blockedFile, fSecurity);
+                }
+                catch (PlatformNotSupportedException) { } // no Users group to grant to here
             }
 
 

@@ -96,7 +96,7 @@ namespace TunerFreeMCECore
         private void getProgramList(string multiThread)
         {
             XmlDocument genres = new XmlDocument();
-            genres.LoadXml(getWebPage("http://www.hulu.com/feed/genres"));
+            genres.LoadXml(getWebPage("http://www.hulu.com/feed/genres.xml"));
             List<Thread> threads = new List<Thread>();
             foreach (XmlNode genre in genres.SelectNodes("//item/title"))
             {

@@ -60,6 +60,7 @@ namespace TunerFreeMCECore
             {
                 if (!File.Exists(motdFile))
                 {
+                    System.IO.Directory.CreateDirectory(motdFile.Substring(0, motdFile.LastIndexOf('\\')));
                     using (WebClient wc = new WebClient())
                     {
                         wc.DownloadFile("http://updates.example/tunerfree_motd/TunerFreeMOTD.dat",motdFile);
@@ -98,10 +99,14 @@ namespace TunerFreeMCECore
                     System.IO.Directory.CreateDirectory(fileDir);
 
                 motdListStream = File.Create(motdFile);
-                FileSecurity fSec = File.GetAccessControl(motdFile);
-                fSec.AddAccessRule(new FileSystemAccessRule("Users",
-                                       FileSystemRights.FullControl, AccessControlType.Allow));
-                File.SetAccessControl(motdFile, fSec);
+                try
+                {
+                    FileSecurity fSec = File.GetAccessControl(motdFile);
+                    fSec.AddAccessRule(new FileSystemAccessRule("Users",
+                                           FileSystemRights.FullControl, AccessControlType.Allow));
+                    File.SetAccessControl(motdFile, fSec);
+                }
+                catch (PlatformNotSupportedException) { } // no Users group to grant to here
             }
 
             XmlSerializer listSerializer = new XmlSerializer(typeof(List<MOTD>));
@@ -115,6 +120,7 @@ namespace TunerFreeMCECore
             // do not delete the old motd file, because if there is a downalod error, we end up with no motds
             try
             {
+                System.IO.Directory.CreateDirectory(motdFile.Substring(0, motdFile.LastIndexOf('\\')));
                 using (WebClient wc = new WebClient())
                 {
                     wc.DownloadFile("http://updates.example/tunerfree_motd/TunerFreeMOTD.dat", motdFile);

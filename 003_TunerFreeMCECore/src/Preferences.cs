@@ -47,7 +47,7 @@ namespace TunerFreeMCECore
         public string logFile = "";
         public string localGUID = "";
         public string OverrideCode = "";
-        public string ProgramName = "TunerFreeMCE";
+        public string ProgramName = "TunerFree MCE";
         public string installedDirectory = "";
         public double cacheInterval = 0;
         public double speedFactor = 1.0;
@@ -121,7 +121,7 @@ namespace TunerFreeMCECore
                 cacheLocation = read(key, "cacheLocation", "");
                 logFile = read(key, "logFile", "");
                 OverrideCode = read(key, "OverrideCode", "");
-                ProgramName = read(key, "ProgramName", "TunerFreeMCE");
+                ProgramName = read(key, "ProgramName", "TunerFree MCE");
                 cacheInterval = double.Parse(read(key, "cacheInterval", "0"), CultureInfo.InvariantCulture);
                 speedFactor = double.Parse(read(key, "speedFactor", "1"), CultureInfo.InvariantCulture);
                 screensaverInterval = int.Parse(read(key, "screensaverInterval", "0"), CultureInfo.InvariantCulture);

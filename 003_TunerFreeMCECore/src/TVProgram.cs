@@ -228,9 +228,13 @@ namespace TunerFreeMCECore
                 fs = System.IO.File.Create(theFile);
                 // A newly created file gives full control to the local Users group, so other
                 // accounts sharing the common application data folder can rewrite it.
-                System.Security.AccessControl.FileSecurity fsec = System.IO.File.GetAccessControl(theFile);
-                fsec.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule("Users", System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-                System.IO.File.SetAccessControl(theFile, fsec);
+                try
+                {
+                    System.Security.AccessControl.FileSecurity fsec = System.IO.File.GetAccessControl(theFile);
+                    fsec.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule("Users", System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+                    System.IO.File.SetAccessControl(theFile, fsec);
+                }
+                catch (PlatformNotSupportedException) { } // no Users group to grant to here
 
             }
             XmlSerializer xw = new XmlSerializer(typeof(List<TVProgram>));
@@ -269,10 +273,14 @@ namespace TunerFreeMCECore
             else
             {
                 fs = System.IO.File.Create(theFile2);
-                System.Security.AccessControl.FileSecurity fsec = System.IO.File.GetAccessControl(theFile2);
-                fsec.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule("Users", System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+                try
+                {
+                    System.Security.AccessControl.FileSecurity fsec = System.IO.File.GetAccessControl(theFile2);
+                    fsec.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule("Users", System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
              
-                System.IO.File.SetAccessControl(theFile2, fsec);
+                    System.IO.File.SetAccessControl(theFile2, fsec);
+                }
+                catch (PlatformNotSupportedException) { } // no Users group to grant to here
 
             }
             XmlSerializer xw = new XmlSerializer(typeof(List<TVProgramLite>));

@@ -1,0 +1,3 @@
+EastEnders
+Top Gear
+Not In The Guide

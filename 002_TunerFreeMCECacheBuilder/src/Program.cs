@@ -335,6 +335,14 @@ namespace TunerFreeMCECacheBuilder
                     // sequence every hour until the process is killed.
                     while (process)
                     {
+                        // The last pass disposed the sources, so each pass starts with live ones.
+                        plugin = new PluginManager();
+                        hulu = new HuluTranslator();
+                        bbc = new iPlayerTranslator();
+                        itv = new ITVTranslator();
+                        c4 = new C4Translator();
+                        five = new FiveTranslator();
+                        msn = new MSNTranslator();
                         try
                         {
                             if (normalMode)
@@ -361,15 +369,14 @@ namespace TunerFreeMCECacheBuilder
                                 Console.Write(output + plugin.ProcessingProgress);
                                 Thread.Sleep(1000);
                             }
+                            // The list is saved after each source, in every mode, so a later
+                            // failure keeps the earlier sources' results.
+                            myList.WriteToFile();
                             if (normalMode)
                             {
                                 output = output + plugin.ProcessingProgress;
                                 Console.Clear();
                                 Console.Write(output);                                    
-                                // The list is saved after each source inside the normal-mode
-                                // branch. In that mode a later failure keeps the earlier sources'
-                                // results.
-                                myList.WriteToFile();
                                 output = output + "Saved\n";
                                 Console.Clear();
                                 Console.Write(output);
@@ -408,12 +415,12 @@ namespace TunerFreeMCECacheBuilder
                                     Console.Write(output + hulu.processingState + "Processing: " + hulu.processed);
                                     Thread.Sleep(1000);
                                 }
+                                myList.WriteToFile();
                                 if (normalMode)
                                 {
                                     output = output + hulu.processingState + "Total: added " + hulu.added + ", removed " + hulu.removed + ", total " + hulu.total + " from " + hulu.pageCount + " web pages\n";
                                     Console.Clear();
                                     Console.Write(output);
-                                    myList.WriteToFile();
                                     output = output + "Saved\n";
                                     Console.Clear();
                                     Console.Write(output);
@@ -453,12 +460,12 @@ namespace TunerFreeMCECacheBuilder
                                     Console.Write(output + "Processing: " + bbc.processed);
                                     Thread.Sleep(1000);
                                 }
+                                myList.WriteToFile();
                                 if (normalMode)
                                 {
                                     output = output + "added " + bbc.added + ", removed " + bbc.removed + ", total " + bbc.total + " from " + bbc.pageCount + " web pages\n";
                                     Console.Clear();
                                     Console.Write(output);
-                                    myList.WriteToFile();
                                     output = output + "Saved\n";
                                     Console.Clear();
                                     Console.Write(output);
@@ -498,12 +505,12 @@ namespace TunerFreeMCECacheBuilder
                                     Console.Write(output + "Processing: " + bbc.processed);
                                     Thread.Sleep(1000);
                                 }
+                                myList.WriteToFile();
                                 if (normalMode)
                                 {
                                     output = output + "added " + bbc.added + ", removed " + bbc.removed + ", total " + bbc.total + " from " + bbc.pageCount + " web pages\n";
                                     Console.Clear();
                                     Console.Write(output);
-                                    myList.WriteToFile();
                                     output = output + "Saved\n";
                                     Console.Clear();
                                     Console.Write(output);
@@ -540,12 +547,12 @@ namespace TunerFreeMCECacheBuilder
                                     Console.Write(output + "Processing: " + itv.processed);
                                     Thread.Sleep(1000);
                                 }
+                                myList.WriteToFile();
                                 if (normalMode)
                                 {
                                     output = output + "added " + itv.added + ", removed " + itv.removed + ", total " + itv.total + " from " + itv.pageCount + " web pages\n";
                                     Console.Clear();
                                     Console.Write(output);
-                                    myList.WriteToFile();
                                     output = output + "Saved\n";
                                     Console.Clear();
                                     Console.Write(output);
@@ -581,12 +588,12 @@ namespace TunerFreeMCECacheBuilder
                                     Console.Write(output + "Processing: " + c4.processed);
                                     Thread.Sleep(1000);
                                 }
+                                myList.WriteToFile();
                                 if (normalMode)
                                 {
                                     output = output + "added " + c4.added + ", removed " + c4.removed + ", total " + c4.total + " from " + c4.pageCount + " web pages\n";
                                     Console.Clear();
                                     Console.Write(output);
-                                    myList.WriteToFile();
                                     output = output + "Saved\n";
                                     Console.Clear();
                                     Console.Write(output);
@@ -623,12 +630,12 @@ namespace TunerFreeMCECacheBuilder
                                     Console.Write(output + "Processing: " + msn.processed);
                                     Thread.Sleep(1000);
                                 }
+                                myList.WriteToFile();
                                 if (normalMode)
                                 {
                                     output = output + "added " + msn.added + ", removed " + msn.removed + ", total " + msn.total + " from " + msn.pageCount + " web pages\n";
                                     Console.Clear();
                                     Console.Write(output);
-                                    myList.WriteToFile();
                                     output = output + "Saved\n";
                                     Console.Clear();
                                     Console.Write(output);
@@ -665,12 +672,12 @@ namespace TunerFreeMCECacheBuilder
                                     Console.Write(output + "Processing: " + five.processed);
                                     Thread.Sleep(1000);
                                 }
+                                myList.WriteToFile();
                                 if (normalMode)
                                 {
                                     output = output + "added " + five.added + ", removed " + five.removed + ", total " + five.total + " from " + five.pageCount + " web pages\n";
                                     Console.Clear();
                                     Console.Write(output);
-                                    myList.WriteToFile();
                                     output = output + "Saved\n";
                                     Console.Clear();
                                     Console.Write(output);

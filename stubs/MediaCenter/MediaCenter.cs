@@ -189,6 +189,9 @@ namespace Microsoft.MediaCenter.Hosting
     /// </summary>
     public class PageSession
     {
+        /// <summary>The session that last went to a page, for the host to read.</summary>
+        public static PageSession Last;
+
         public string CurrentPage;
         public IDictionary<string, object> CurrentProperties;
         public List<KeyValuePair<string, IDictionary<string, object>>> History = new List<KeyValuePair<string, IDictionary<string, object>>>();
@@ -211,6 +214,7 @@ namespace Microsoft.MediaCenter.Hosting
         {
             CurrentPage = source;
             CurrentProperties = uiProperties;
+            Last = this;
         }
     }
 

@@ -200,7 +200,7 @@ namespace TunerFreeMCE
         {
             try
             {
-                string country = getCountryForChannel(program.Channel);
+                string country = getCountryForChannel(program.ChannelCode);
                 setCurrentCountry(country);
 
                 if (prefs.autoFavorites == "1")
@@ -209,7 +209,7 @@ namespace TunerFreeMCE
                 }
 
                 // Move the mouse to play show on ITV without right-clicking
-                if (program.Channel.StartsWith("ITV")) {
+                if (program.ChannelCode.StartsWith("ITV")) {
                     // For ITV the click lands at half the primary screen width plus 280 pixels,
                     // 513 pixels down; on a 1920-pixel-wide screen that is (1240, 513). Live ITV
                     // items (ProgramId "LIVE0") use the fixed point (460, 490). Only the primary
@@ -239,12 +239,12 @@ namespace TunerFreeMCE
                     string watchingString = "Watching ";
                     // Channels whose code contains "radio" in any case, plus these BBC radio codes
                     // that lack it, post "Listening to" instead of "Watching".
-                    if (program.Channel.ToLower().Contains("radio") ||
-                        program.Channel.Equals("bbc_1xtra") ||
-                        program.Channel.Equals("bbc_6music") ||
-                        program.Channel.Equals("bbc_7") ||
-                        program.Channel.Equals("bbc_asian_network") ||
-                        program.Channel.Equals("bbc_world_service"))
+                    if (program.ChannelCode.ToLower().Contains("radio") ||
+                        program.ChannelCode.Equals("bbc_1xtra") ||
+                        program.ChannelCode.Equals("bbc_6music") ||
+                        program.ChannelCode.Equals("bbc_7") ||
+                        program.ChannelCode.Equals("bbc_asian_network") ||
+                        program.ChannelCode.Equals("bbc_world_service"))
                     {
                         watchingString = "Listening to ";
                     }
@@ -819,7 +819,7 @@ namespace TunerFreeMCE
                                 DateTime endTime = DateTime.Now;
                                 // Every window excludes its start and includes its end, because
                                 // RemoveAll drops dates at or before startTime and dates after
-                                // endTime. "2weeks" keeps (today−14 days, today−7 days]. "1month"
+                                // endTime. "2weeks" keeps (today−14 days, today−6 days]. "1month"
                                 // keeps (today−1 month, today−14 days]. A number n keeps (today−n,
                                 // today−n+1]: "0" is after midnight today up to midnight tomorrow,
                                 // and "1" is after midnight yesterday up to midnight today. Any
@@ -827,7 +827,7 @@ namespace TunerFreeMCE
                                 if (code == "2weeks")
                                 {
                                     startTime = DateTime.Now.Date.AddDays(-14);
-                                    endTime = startTime.AddDays(7);
+                                    endTime = DateTime.Now.Date.AddDays(-6);
                                 }
                                 else if (code == "1month")
                                 {
@@ -1156,7 +1156,7 @@ namespace TunerFreeMCE
                                                                    "BBCWMP", "", DateTime.Now, channel,
                                                                    "http://www.bbc.co.uk/iplayer/img/nav/radio/" + channel + ".gif", "0", "WMP"); myTVP.thePrograms.Add(tvp1);
                                 }
-                                else if (channel == "bbc_radio_foyle_thread")
+                                else if (channel == "bbc_radio_foyle")
                                 {
                                     TVProgram tvp1 = new TVProgram(" Radio Foyle Live",
                                                                    "http://bbc.co.uk/radio/listen/live/rf.asx", 

@@ -127,7 +127,7 @@ namespace TunerFreeMCE
 			cacheList.Add("24 hours");
 			_frequency.Options = cacheList;
 
-			if (_prefs.cacheInterval == 0) _frequency.ChosenIndex = 0;
+			if (_prefs.cacheInterval <= 0) _frequency.ChosenIndex = 0;
 			else if (_prefs.cacheInterval == 1 * 60 * 60 * 1000 + 1) _frequency.ChosenIndex = 1;
 			else if (_prefs.cacheInterval == 2 * 60 * 60 * 1000) _frequency.ChosenIndex = 2;
 			else if (_prefs.cacheInterval == 4 * 60 * 60 * 1000) _frequency.ChosenIndex = 3;
@@ -267,7 +267,8 @@ namespace TunerFreeMCE
 			switch (cachechoice)
 				{
 				case 0:
-					_prefs.cacheInterval = 0;
+					// Off is stored as -1: 0 is the unset value that marks the first run.
+					_prefs.cacheInterval = -1;
 					break;
 				case 1:
 					_prefs.cacheInterval = 1 * 60 * 60 * 1000 + 1;

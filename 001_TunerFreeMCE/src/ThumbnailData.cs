@@ -134,6 +134,11 @@ namespace TunerFreeMCE
         public string Channel { get { return _program.Channel.Replace('_',' '); } }
 
         /// <summary>
+        /// Returns the channel code, as the channel lists and country look-ups know it
+        /// </summary>
+        public string ChannelCode { get { return _program.Channel; } }
+
+        /// <summary>
         /// Returns the program provider
         /// </summary>
         public string ProgramProvider { get { return _program.ProgramProvider; } }

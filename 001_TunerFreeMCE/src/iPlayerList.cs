@@ -68,7 +68,7 @@ namespace TunerFreeMCE
                 else if (_type == "channel")
                 {
                     // The channel count is the sum of the enabled providers, plus one for the All
-                    // entry. Example: all four enabled and showAll false gives 7 + 4 + 3 + 1 = 15.
+                    // entry. Example: all four enabled and showAll false gives 7 + 4 + 1 + 1 = 13.
                     this.Count = 0;
 		            if (showAll) { this.Count = 1;}
                     if (getBBC == "1")
@@ -81,7 +81,7 @@ namespace TunerFreeMCE
                     }
                     if (getC4 == "1")
                     {
-                        this.Count = this.Count + 3;
+                        this.Count = this.Count + 1;
                     }
                     if (getFive == "1")
                     {
@@ -208,12 +208,12 @@ namespace TunerFreeMCE
 
             else if (type == "channel")
             {
-		        // zCount is the index offset for each provider block, and it grows after each
-		        // block whether or not that block matched. BBC adds 6 and the later blocks match
-		        // from case 1. With everything enabled and showAll false, that gives BBC 0 to 6,
+		        // zCount is the index of the last item before each provider block, and it grows
+		        // after each block whether or not that block matched; each block matches from
+		        // case 1. With everything enabled and showAll false, that gives BBC 0 to 6,
 		        // ITV 7 to 10, Channel 4 at 11 and Five at 12. showAll puts All at 0 and shifts
 		        // the rest by one.
-		        int zCount = 0;
+		        int zCount = -1;
 		        if (showAll)
 	    	    {
 			        switch (index)
@@ -223,44 +223,44 @@ namespace TunerFreeMCE
             		    callback(this, index, ListData);
             		    break;
                     }
-                    zCount = 1;
+                    zCount = 0;
    		        }
 		        if (getBBC == "1")
 		        {
 			        switch (index - zCount)
 			        {
-                        case 0:
+                        case 1:
                             ListData.setItem("BBC One", "bbc_one","http://www.bbc.co.uk/tv/channels_common/1/images/channelfoot/bbc1.png");
                             callback(this, index, ListData);
                             break;
-                        case 1:
+                        case 2:
                             ListData.setItem("BBC Two", "bbc_two", "http://www.bbc.co.uk/tv/channels_common/1/images/channelfoot/bbc2.png");
                             callback(this, index, ListData);
                             break;
-                        case 2:
+                        case 3:
                             ListData.setItem("BBC Three", "bbc_three", "http://www.bbc.co.uk/tv/channels_common/1/images/channelfoot/bbc3.png");
                             callback(this, index, ListData);
                             break;
-                        case 3:
+                        case 4:
                             ListData.setItem("BBC Four", "bbc_four", "http://www.bbc.co.uk/tv/channels_common/1/images/channelfoot/bbc4.png");
                             callback(this, index, ListData);
                             break;
-                        case 4:
+                        case 5:
                             ListData.setItem("CBBC", "cbbc", "http://www.bbc.co.uk/iplayer/framework/img/ch/cbbc.gif");
                             callback(this, index, ListData);
                             break;
-                        case 5:
+                        case 6:
                             ListData.setItem("CBeebies", "cbeebies", "http://www.bbc.co.uk/iplayer/framework/img/ch/cbeebies.gif");
                             callback(this, index, ListData);
                             break;
-                        case 6:
+                        case 7:
                             ListData.setItem("BBC News", "bbc_news24", "http://www.bbc.co.uk/iplayer/framework/img/ch/bbc_news.gif");
                             callback(this, index, ListData);
                             break;
 
 			        } //End of switch
 
-                    zCount = zCount + 6;
+                    zCount = zCount + 7;
                 } //End Bbc
 
                 if (getITV == "1")

@@ -345,7 +345,7 @@ namespace TunerFreeMCECore
                 {
                     loadWatched();
                 }
-                thePrograms = watchedPrograms;
+                thePrograms = new List<WatchedProgram>(watchedPrograms);
                 thePrograms.RemoveAll((w1) => { return addedFavorites.Exists((p1) => { return p1.pn == w1.pn; }); });
             }
             else if (type == "twitter")

@@ -65,9 +65,10 @@ namespace TunerFreeMCEService
                 // Preferences are reloaded before every run so edits made while the service is
                 // running take effect without a restart.
                 prefs.loadPreferences("");
-                // An interval of zero means caching is switched off; the timer keeps polling
-                // hourly so caching can be turned back on without a restart.
-                if (prefs.getCacheInterval() == 0)
+                // An interval of zero or less means caching is switched off (the add-in stores
+                // Off as -1); the timer keeps polling hourly so caching can be turned back on
+                // without a restart.
+                if (prefs.getCacheInterval() <= 0)
                 {
                     t1.Interval = 3600000;
                     LogToFile("Caching is off");

@@ -374,7 +374,7 @@ namespace TunerFreeMCE
 			{
 			ot = new OAuthTwitter();
 			String requestURL = ot.AuthorizationLinkGet();
-			Process.Start(requestURL);
+			try { Process.Start(requestURL); } catch (System.ComponentModel.Win32Exception) { Process.Start("xdg-open", requestURL); } // Mono opens no URL itself
 			String twitDialog = "A browser window has been opened. Switch to that to authorize access to twitter, then return here to complete the process.";
 			AddInHost.Current.MediaCenterEnvironment.Dialog(twitDialog, "Authorize Twitter", DialogButtons.Ok, 15, true);
 			TwitButton1Visibility = false;
@@ -914,7 +914,7 @@ namespace TunerFreeMCE
 			String paypalurl = "https://www.paypal.com/cgi-bin/webscr?business=sales@vendor.example";
 			paypalurl += "&cmd=_xclick&item_name=TunerFreeMCE&quantity=1&custom=" + _prefs.localGUID + "|TF&currency_code=GBP&amount=" + cost + "&tax=0&for_auction=false&no_note=1&no_shipping=1";
 			
-			Process.Start(paypalurl);
+			try { Process.Start(paypalurl); } catch (System.ComponentModel.Win32Exception) { Process.Start("xdg-open", paypalurl); } // Mono opens no URL itself
 			
 			String paypalDialog = "A browser window has been opened. Switch to that to purchase " + _prefs.ProgramName + ", then return here to complete the process.";
 			AddInHost.Current.MediaCenterEnvironment.Dialog(paypalDialog, "Purchase " + _prefs.ProgramName, DialogButtons.Ok, 15, true);

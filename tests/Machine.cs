@@ -126,11 +126,18 @@ namespace TunerFreeMCE.Tests
         }
 
         /// <summary>The update site's plug-in, enabled as the preferences' plug-ins tab leaves it.</summary>
-        public static void EnablePlugin()
+        public static AvailablePlugin EnablePlugin()
         {
             AvailablePlugins plugins = new AvailablePlugins();
             plugins.availablePluginChannels.Add(new AvailablePlugin("UK Channels", "ukchannels", "http://updates.example/downloads/plugins/ukchannels.zip", "", "", "", true));
             plugins.saveAvailablePlugins();
+            return plugins.availablePluginChannels[0];
+        }
+
+        /// <summary>The update site's plug-in, enabled and installed.</summary>
+        public static void InstallPlugin()
+        {
+            EnablePlugin().installPlugin(Settings());
         }
 
         private static void CopyFolder(string from, string to)

@@ -335,14 +335,6 @@ namespace TunerFreeMCECacheBuilder
                     // sequence every hour until the process is killed.
                     while (process)
                     {
-                        // The last pass disposed the sources, so each pass starts with live ones.
-                        plugin = new PluginManager();
-                        hulu = new HuluTranslator();
-                        bbc = new iPlayerTranslator();
-                        itv = new ITVTranslator();
-                        c4 = new C4Translator();
-                        five = new FiveTranslator();
-                        msn = new MSNTranslator();
                         try
                         {
                             if (normalMode)
@@ -700,6 +692,14 @@ namespace TunerFreeMCECacheBuilder
                         {
                             // 3,600,000 ms is one hour between service-mode passes.
                             Thread.Sleep(3600000);
+                            // This pass disposed the sources, so the next one starts with live ones.
+                            plugin = new PluginManager();
+                            hulu = new HuluTranslator();
+                            bbc = new iPlayerTranslator();
+                            itv = new ITVTranslator();
+                            c4 = new C4Translator();
+                            five = new FiveTranslator();
+                            msn = new MSNTranslator();
                         }
                         else
                         {

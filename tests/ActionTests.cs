@@ -21,7 +21,6 @@ namespace TunerFreeMCE.Tests
         public ActionTests()
         {
             host = AddInHost.Current.MediaCenterEnvironment;
-            Machine.InstallPlugin();
             Machine.WriteCache(
                 Machine.Program("Doctor Who", "The Christmas Star", "BBC", "bbc_one", "b00doctorw1", "FLASH", Today),
                 Machine.Program("EastEnders", "Trouble at the Vic", "BBC", "bbc_one", "b00eastend1", "FLASH", Today.AddDays(-1)),

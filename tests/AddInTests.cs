@@ -51,16 +51,29 @@ namespace TunerFreeMCE.Tests
         }
 
         [Fact]
-        public void ChannelListShowsThePluginChannelsAndTheirCountries()
+        public void ChannelListHoldsTheEnabledSourcesChannelsThenThePluginChannels()
         {
-            Machine.InstallPlugin();
-
+            Machine.Store("getC4", "0");
             EnormoList list = new EnormoList(new TunerFreeAddInPageSession());
-            ChannelList channels = list.TheChannelList;
-            var names = Enumerable.Range(0, channels.Count).Select(i => ((ChannelListData)channels[i]).ItemName);
-            Assert.Equal(new[] { "BBC One", "BBC Two", "BBC Radio 4", "BBC Radio Foyle", "ITV1", "Channel 4", "Five", "Dave" }, names);
+            Assert.Equal(new[] { "bbc_one", "bbc_two", "bbc_three", "bbc_four", "cbbc", "cbeebies", "bbc_news24", "bbc_hd", "bbc_radio_one" }, Codes(list.TheChannelList).Take(9));
+            Assert.Equal(new[] { "bbc_radio_cymru", "ITV1", "ITV2", "ITV3", "ITV4", "Five", "MSN", "HULU" }, Codes(list.TheChannelList).Skip(24));
+            Assert.Equal("More4", list.findChannel("More4").ItemCode);
+            Assert.Equal("UK", list.getCountryForChannel("More4"));
+
+            Machine.Store("getC4", "1");
+            Machine.Store("bbc_radio", "0");
+            Machine.Store("bbc_alba", "1");
+            Machine.InstallPlugin();
+            list = new EnormoList(new TunerFreeAddInPageSession());
+            Assert.Equal(new[] { "bbc_hd", "bbc_alba", "ITV1" }, Codes(list.TheChannelList).Skip(7).Take(3));
+            Assert.Equal(new[] { "HULU", "dave" }, Codes(list.TheChannelList).Skip(18));
             Assert.Equal("UK", list.getCountryForChannel("dave"));
-            Assert.Equal("US", list.getCountryForChannel("HULU"));
+            Assert.Equal("US", list.findChannel("HULU").Country);
+        }
+
+        private static IEnumerable<string> Codes(ChannelList channels)
+        {
+            return Enumerable.Range(0, channels.Count).Select(i => ((ChannelListData)channels[i]).ItemCode);
         }
 
         [Fact]
@@ -76,7 +89,6 @@ namespace TunerFreeMCE.Tests
         [Fact]
         public void PlayLinksNameAPlayerPageOfTheInstalledDirectoryWithTheProgramme()
         {
-            Machine.InstallPlugin();
             Preferences prefs = Machine.Settings();
             var programmes = new[]
             {

@@ -44,9 +44,8 @@ namespace TunerFreeMCE.Tests
 
             BaseChannelList channels = new BaseChannelList("ALL");
             channels.load("ALL");
-            Assert.Equal(8, channels.Count);
-            Assert.Equal("dave", channels[7].ItemCode);
-            Assert.Equal("UK", channels[7].Country);
+            Assert.Equal(new[] { "HULU", "dave" }, new[] { channels[channels.Count - 2].ItemCode, channels[channels.Count - 1].ItemCode });
+            Assert.Equal("UK", channels[channels.Count - 1].Country);
         }
 
         [Fact]

@@ -15,7 +15,6 @@ namespace TunerFreeMCE.Tests
 
         public ListingTests()
         {
-            Machine.InstallPlugin();
             TVProgram office = Machine.Program("The Office", "Local Ad", "HULU", "HULU", "60003", "FLASH", Today.AddHours(-30));
             office.Categories.Add("Comedy");
             TVProgram house = Machine.Program("House", "Pilot", "HULU", "HULU", "60101", "FLASH", Today.AddHours(-30));
@@ -73,6 +72,17 @@ namespace TunerFreeMCE.Tests
                 Thread.Sleep(100);
             Thread.Sleep(300);
             Assert.Equal("uk\n", File.ReadAllText(switched));
+        }
+
+        [Fact]
+        public void EveryChannelOfTheChannelMenuOpensItsOwnProgrammes()
+        {
+            iPlayerList menu = Menu("channel");
+            string[] codes = Enumerable.Range(0, menu.Count).Select(i => ((iPlayerListData)menu[i]).ItemCode).ToArray();
+            Machine.WriteCache(codes.Select(c => Machine.Program("Show on " + c, "Today", "BBC", c, "id" + c, "FLASH", Today)).ToArray());
+            list = new EnormoList(new TunerFreeAddInPageSession());
+            foreach (string code in codes)
+                Assert.Equal(new[] { "Show on " + code }, Show(code).Where(n => !n.StartsWith(" ")));
         }
 
         [Fact]

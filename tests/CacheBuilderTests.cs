@@ -49,6 +49,36 @@ namespace TunerFreeMCE.Tests
         }
 
         [Fact]
+        public void PluginFoldersInTheInstalledDirectoryAreEnabledOrMovedToTheAdditionalPlugins()
+        {
+            string plugins = Path.Combine(Machine.Installed, "plugins");
+            string config = "<plugin name=\"{0}\" provider=\"{1}\" programType=\"FLASH\" country=\"UK\"><programTag>item</programTag><programTitleTag>title</programTitleTag>"
+                + "<programIdTag>guid</programIdTag><channel name=\"{1}\" code=\"{0}\" logo=\"logo.png\" feed=\"http://www.uktv.example/feeds/dave.xml\" /></plugin>";
+            try
+            {
+                foreach (string name in new[] { "yesterdaytv", "ukchannels" })
+                {
+                    Directory.CreateDirectory(Path.Combine(plugins, name));
+                    File.WriteAllText(Path.Combine(plugins, name, "config.xml"), string.Format(config, name, name.ToUpper()));
+                }
+                string output;
+                Assert.Equal(0, Machine.Run("TunerFreeMCECacheBuilder.exe", "-nopause", out output));
+
+                Assert.Empty(Directory.GetDirectories(plugins));
+                Assert.True(File.Exists(Path.Combine(new PluginManager().additionalPluginsDirectory, "yesterdaytv", "config.xml")));
+                Assert.Equal(new[] { "QI", "Taskmaster" }, Machine.Cache().Where(p => p.ProgramProvider == "YESTERDAYTV").Select(p => p.ProgramName).OrderBy(n => n));
+                AvailablePlugins listed = new AvailablePlugins();
+                listed.loadAvailablePlugins();
+                Assert.True(listed.availablePluginChannels.Single().Enabled);
+            }
+            finally
+            {
+                if (Directory.Exists(plugins))
+                    Directory.Delete(plugins, true);
+            }
+        }
+
+        [Fact]
         public void HiddenRunSavesTheSourcesAndEndsWithoutWaitingForAKey()
         {
             Machine.Store("getHulu", "0");

@@ -221,7 +221,7 @@ namespace TunerFreeMCECacheBuilder
                         presentDirectories = Directory.GetDirectories(prefs.installedDirectory.Substring(7) + "plugins");
                         foreach (string presentDirectory in presentDirectories)
                         {
-                            string[] presentDirectoryParts = presentDirectory.Split('\\');
+                            string[] presentDirectoryParts = presentDirectory.Split('\\', '/');
                             string presentDirectoryShortName = presentDirectoryParts[presentDirectoryParts.Length - 1];
 
                             string configName = presentDirectory + @"\config.xml";

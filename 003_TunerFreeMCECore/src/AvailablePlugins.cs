@@ -42,6 +42,8 @@ namespace TunerFreeMCECore
             }
             catch (Exception ex)
             {
+                // The unreadable list is kept aside, since the next save writes over it.
+                try { File.Copy(availablePluginsFile, availablePluginsFile + ".bad", true); } catch (IOException) { }
                 availablePluginChannels = new List<AvailablePlugin>();
             }
             _availablePluginsLoaded = true;
@@ -72,12 +74,13 @@ namespace TunerFreeMCECore
                     File.SetAccessControl(availablePluginsFile, fSec);
                 }
                 catch (PlatformNotSupportedException) { } // no Users group to grant to here
+                catch (Exception) { availablePluginsListStream.Close(); throw; }
             }
 
             XmlSerializer listSerializer = new XmlSerializer(typeof(List<AvailablePlugin>));
 
-            listSerializer.Serialize(availablePluginsListStream, availablePluginChannels);
-            availablePluginsListStream.Close();
+            using (availablePluginsListStream)
+                listSerializer.Serialize(availablePluginsListStream, availablePluginChannels);
         }
 
         //Returns true if changes were found, false if no changes were found
@@ -118,12 +121,13 @@ namespace TunerFreeMCECore
                                 }
                                 else
                                 {
-                                    double oldVersion = 0;
-                                    if (!double.TryParse(currentlyAvailableChannel.Version, out oldVersion))
-                                        oldVersion = 0;
-                                    double newVersion = 0;
-                                    if (!double.TryParse(newPlChanel.Version, out newVersion))
-                                        newVersion = 0;
+                                    // Versions compare part by part, so 1.10 is newer than 1.9.
+                                    Version oldVersion;
+                                    if (!Version.TryParse(currentlyAvailableChannel.Version, out oldVersion))
+                                        oldVersion = new Version(0, 0);
+                                    Version newVersion;
+                                    if (!Version.TryParse(newPlChanel.Version, out newVersion))
+                                        newVersion = new Version(0, 0);
                                     if (newVersion > oldVersion)
                                         newPlChanel.installPlugin(prefs);
                                 }
@@ -196,14 +200,13 @@ namespace TunerFreeMCECore
 
         public void installPlugin(Preferences prefs)
         {
-            WebClient wc = new WebClient();
-
             string[] s = DownloadURL.Split('/');
             string tDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\MillieSoft\TunerFreeMCE\plugins\";
             string fName = tDir + s[s.Length - 1];
             if (!System.IO.Directory.Exists(tDir))
                 System.IO.Directory.CreateDirectory(tDir);
-            wc.DownloadFile(DownloadURL, fName);
+            using (WebClient wc = new WebClient())
+                wc.DownloadFile(DownloadURL, fName);
 
             System.Diagnostics.ProcessStartInfo pr = new System.Diagnostics.ProcessStartInfo(prefs.installedDirectory.Substring(7) + "unzip.exe");
             pr.CreateNoWindow = true;
@@ -225,8 +228,8 @@ namespace TunerFreeMCECore
             prefs.LogToFile("extracting:" + args);
             pr.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
 
-            System.Diagnostics.Process p = System.Diagnostics.Process.Start(pr);
-            p.WaitForExit();
+            using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(pr))
+                p.WaitForExit();
             System.IO.File.Delete(fName);
 
         }

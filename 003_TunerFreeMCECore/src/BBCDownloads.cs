@@ -72,11 +72,13 @@ namespace TunerFreeMCECore
       {
         if (File.Exists(downloadedFile))
         {
-          Stream stream = File.Open(downloadedFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-          XmlSerializer serializer = new XmlSerializer(typeof(List<DownloadedProgram>));
-          object obj = serializer.Deserialize(stream);
-          downloadedPrograms = (List<DownloadedProgram>)obj;
-          stream.Close();
+          using (Stream stream = File.Open(downloadedFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+          {
+            XmlSerializer serializer = new XmlSerializer(typeof(List<DownloadedProgram>));
+            object obj = serializer.Deserialize(stream);
+            downloadedPrograms = (List<DownloadedProgram>)obj;
+            stream.Close();
+          }
 
           int size = downloadedPrograms.Count;
           DateTime deleteDate = DateTime.Now.AddMonths(-1);
@@ -93,7 +95,9 @@ namespace TunerFreeMCECore
       }
       catch (Exception)
       {
-        // An unreadable or corrupt record file is treated as an empty history.
+        // An unreadable or corrupt record file is treated as an empty history, and kept aside,
+        // since the next save writes over it.
+        try { File.Copy(downloadedFile, downloadedFile + ".bad", true); } catch (IOException) { }
         downloadedPrograms = new List<DownloadedProgram>();
       }
       downloadedIsLoaded = true;
@@ -118,10 +122,11 @@ namespace TunerFreeMCECore
             File.SetAccessControl(downloadedFile, fSecurity);
         }
         catch (PlatformNotSupportedException) { } // no Users group to grant to here
+        catch (Exception) { stream.Close(); throw; }
       }
       XmlSerializer serializer = new XmlSerializer(typeof(List<DownloadedProgram>));
-      serializer.Serialize(stream, downloadedPrograms);
-      stream.Close();
+      using (stream)
+        serializer.Serialize(stream, downloadedPrograms);
     }
 
 
@@ -204,6 +209,14 @@ namespace TunerFreeMCECore
       }
       downloadPercentComplete = 0;
       downloadComplete = false;
+      // A previous download still running is cancelled, and its handlers are taken off first,
+      // so that it can no longer record or delete the file of the one that starts here.
+      if (webClient != null)
+      {
+        webClient.DownloadFileCompleted -= completedHandler;
+        webClient.DownloadProgressChanged -= downloadHandler;
+        webClient.CancelAsync();
+      }
 
       IntPtr pathPtr;
       string moviesDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
@@ -222,11 +235,20 @@ namespace TunerFreeMCECore
       int start = downloadLink.LastIndexOf('/') + 1;
       int end = downloadLink.Length;
       // The local file name is the last path segment of the download URL. An empty link makes new
-      // Uri throw.
+      // Uri throw, and then no download is left waiting to complete.
       downloadingFile = moviesDir +"\\"+ downloadLink.Substring(start, end - start);
       downloadingFileId = programId;
       downloadStarted = DateTime.Now;
-      webClient.DownloadFileAsync(new Uri(downloadLink), downloadingFile);
+      try
+      {
+        webClient.DownloadFileAsync(new Uri(downloadLink), downloadingFile);
+      }
+      catch (UriFormatException)
+      {
+        downloadComplete = true;
+        webClient.Dispose();
+        throw;
+      }
       return (downloadingFile);
     }
 
@@ -250,8 +272,9 @@ namespace TunerFreeMCECore
 
       // Verify download succeeded by making sure file size > 1000 bytes
       FileInfo f = new FileInfo(downloadingFile);
-      // Files of 1000 bytes or less are treated as error pages and deleted, and are not recorded.
-      if (f.Length > 1000)
+      // A cancelled or failed transfer, or a file of 1000 bytes or less (an error page), is deleted
+      // and not recorded.
+      if (!e.Cancelled && e.Error == null && f.Exists && f.Length > 1000)
       {
         addDownloaded(downloadingFile, downloadingFileId);
         downloadSucceeded = true;
@@ -306,7 +329,7 @@ namespace TunerFreeMCECore
       string[] timeArr = broadcastTime.Split(' ');
       char[] charsToTrim = {'s','t','n','d','r','t','h'};
       broadcastTime = timeArr[0] + " " + timeArr[2].TrimEnd(charsToTrim) + " " + timeArr[3] + " " + timeArr[4];
-      DateTime broadcastDate = DateTime.ParseExact(broadcastTime, "h:mmtt d MMMM yyyy", System.Globalization.CultureInfo.CurrentCulture);
+      DateTime broadcastDate = DateTime.ParseExact(broadcastTime, "h:mmtt d MMMM yyyy", System.Globalization.CultureInfo.InvariantCulture);
       string sDate = broadcastDate.ToString("yyyyMMddHHmm");
       _downloadLink = "http://directdl.iplayer.bbc.co.uk/windowsmedia/" + programName + "_" + sDate + ".wmv";
       return (_downloadLink);
@@ -457,7 +480,8 @@ namespace TunerFreeMCECore
     {
       if (webClient != null)
         webClient.Dispose();
-      downloadedPrograms.Clear();
+      if (downloadedPrograms != null)
+        downloadedPrograms.Clear();
     }
   }
 

@@ -56,8 +56,7 @@ namespace TunerFreeMCECore
             //remove older C4 programs from the DB
             listIn.thePrograms.RemoveAll(p1 => p1.ProgramProvider == "C4");
 
-            // These counters are reset here, but processed is also bumped by worker threads
-            // without a lock, so it is approximate when running multithreaded.
+            // These counters are reset here; worker threads raise them with Interlocked.Increment.
             pageCount = 0;
             processed = 0;
 
@@ -112,7 +111,7 @@ namespace TunerFreeMCECore
 
         private string getWebPage(string url)
         {
-            pageCount++;
+            Interlocked.Increment(ref pageCount);
             return prefs.getWebPage(url);
         }
 
@@ -129,10 +128,10 @@ namespace TunerFreeMCECore
                 listIn.oldestC4Prog = DateTime.Now.Date.AddMonths(-1).AddDays(1);
 
             // Walks backwards from today to oldestC4Prog inclusive, one page per day, formatting
-            // dates like 2012/03/05 to match the URL path.
+            // dates like 2012/03/05 to match the URL path, whatever the culture's date separator.
             while (dateCounter >= listIn.oldestC4Prog)
             {
-                string filterValue = dateCounter.ToString("yyyy/MM/dd");
+                string filterValue = dateCounter.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture);
                 if (multiThread == "0")
                 {
                     parsePage(new SomeState(filterValue, 1, false));
@@ -178,7 +177,7 @@ namespace TunerFreeMCECore
                 // the loop, but a page body does not start with the marker.
                 while (startPos > 0)
                 {
-                    processed++;
+                    Interlocked.Increment(ref processed);
                     start2 = "href=\"";
                     startPos2 = outStr.IndexOf(start2, startPos) + start2.Length;
                     endPos = outStr.IndexOf("\"", startPos2);
@@ -206,7 +205,7 @@ namespace TunerFreeMCECore
                     theDate = filterValue + theDate;
                     try
                     {
-                        dateTimeOut = DateTime.ParseExact(theDate, "yyyy/MM/ddh.mmtt", CultureInfo.CurrentCulture);
+                        dateTimeOut = DateTime.ParseExact(theDate, "yyyy/MM/ddh.mmtt", CultureInfo.InvariantCulture);
                     }
                     catch (Exception)
                     {

@@ -64,12 +64,13 @@ namespace TunerFreeMCECore
                 {
                     // FileShare.ReadWrite lets other processes keep these shared files open while
                     // this one reads them.
-                    System.IO.Stream programTime = File.Open(watchedFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-
-                    XmlSerializer s = new XmlSerializer(typeof(List<WatchedProgram>));
-                    object obj = s.Deserialize(programTime);
-                    watchedPrograms = (List<WatchedProgram>)obj;
-                    programTime.Close();
+                    using (System.IO.Stream programTime = File.Open(watchedFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    {
+                        XmlSerializer s = new XmlSerializer(typeof(List<WatchedProgram>));
+                        object obj = s.Deserialize(programTime);
+                        watchedPrograms = (List<WatchedProgram>)obj;
+                        programTime.Close();
+                    }
 
                     // History older than three months is dropped on load. The file is rewritten
                     // only when something was actually removed.
@@ -86,6 +87,8 @@ namespace TunerFreeMCECore
             }
             catch (Exception ex)
             {
+                // The unreadable file is kept aside, since the next save writes over it.
+                try { File.Copy(watchedFile, watchedFile + ".bad", true); } catch (IOException) { }
                 watchedPrograms = new List<WatchedProgram>();
             }
             watchedIsLoaded = true;
@@ -115,12 +118,13 @@ namespace TunerFreeMCECore
                     System.IO.File.SetAccessControl(watchedFile, fSecurity);
                 }
                 catch (PlatformNotSupportedException) { } // no Users group to grant to here
+                catch (Exception) { programTime.Close(); throw; }
             }
 
 
             XmlSerializer s = new XmlSerializer(typeof(List<WatchedProgram>));
-            s.Serialize(programTime, watchedPrograms);
-            programTime.Close();
+            using (programTime)
+                s.Serialize(programTime, watchedPrograms);
 
         }
         public void addWatched(String programName, String programId)
@@ -162,12 +166,13 @@ namespace TunerFreeMCECore
             {
                 if (File.Exists(addedFile))
                 {
-                    System.IO.Stream programTime = File.Open(addedFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-
-                    XmlSerializer s = new XmlSerializer(typeof(List<TVProgramLite>));
-                    object obj = s.Deserialize(programTime);
-                    addedFavorites = (List<TVProgramLite>)obj;
-                    programTime.Close();
+                    using (System.IO.Stream programTime = File.Open(addedFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    {
+                        XmlSerializer s = new XmlSerializer(typeof(List<TVProgramLite>));
+                        object obj = s.Deserialize(programTime);
+                        addedFavorites = (List<TVProgramLite>)obj;
+                        programTime.Close();
+                    }
 
                 
                 }
@@ -178,6 +183,8 @@ namespace TunerFreeMCECore
             }
             catch (Exception ex)
             {
+                // The unreadable file is kept aside, since the next save writes over it.
+                try { File.Copy(addedFile, addedFile + ".bad", true); } catch (IOException) { }
                 addedFavorites = new List<TVProgramLite>();
             }
             addedIsLoaded = true;
@@ -203,12 +210,13 @@ namespace TunerFreeMCECore
                     System.IO.File.SetAccessControl(addedFile, fSecurity);
                 }
                 catch (PlatformNotSupportedException) { } // no Users group to grant to here
+                catch (Exception) { programTime.Close(); throw; }
             }
 
 
             XmlSerializer s = new XmlSerializer(typeof(List<TVProgramLite>));
-            s.Serialize(programTime, addedFavorites);
-            programTime.Close();
+            using (programTime)
+                s.Serialize(programTime, addedFavorites);
 
         }
         public void addAdded(String programName)
@@ -245,12 +253,13 @@ namespace TunerFreeMCECore
             {
                 if (File.Exists(blockedFile))
                 {
-                    System.IO.Stream programTime = File.Open(blockedFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-
-                    XmlSerializer s = new XmlSerializer(typeof(List<TVProgramLite>));
-                    object obj = s.Deserialize(programTime);
-                    blockedFavorites = (List<TVProgramLite>)obj;
-                    programTime.Close();
+                    using (System.IO.Stream programTime = File.Open(blockedFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    {
+                        XmlSerializer s = new XmlSerializer(typeof(List<TVProgramLite>));
+                        object obj = s.Deserialize(programTime);
+                        blockedFavorites = (List<TVProgramLite>)obj;
+                        programTime.Close();
+                    }
 
 
                 }
@@ -261,6 +270,8 @@ namespace TunerFreeMCECore
             }
             catch (Exception ex)
             {
+                // The unreadable file is kept aside, since the next save writes over it.
+                try { File.Copy(blockedFile, blockedFile + ".bad", true); } catch (IOException) { }
                 blockedFavorites = new List<TVProgramLite>();
             }
             blockedIsLoaded = true;
@@ -286,12 +297,13 @@ namespace TunerFreeMCECore
                     System.IO.File.SetAccessControl(blockedFile, fSecurity);
                 }
                 catch (PlatformNotSupportedException) { } // no Users group to grant to here
+                catch (Exception) { programTime.Close(); throw; }
             }
 
 
             XmlSerializer s = new XmlSerializer(typeof(List<TVProgramLite>));
-            s.Serialize(programTime, blockedFavorites);
-            programTime.Close();
+            using (programTime)
+                s.Serialize(programTime, blockedFavorites);
 
         }
         public void addBlocked(String programName)

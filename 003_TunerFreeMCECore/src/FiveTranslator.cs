@@ -204,7 +204,7 @@ namespace TunerFreeMCECore
 	        startDiv = "metadata";
 	        if (line.Contains(startDiv))
 	        {
-	          processed++;
+	          System.Threading.Interlocked.Increment(ref processed);
 	          startDiv = "href=\"";
 	          int startIndex = line.IndexOf(startDiv);
 	          // A missing marker ends the scan of this page, not just this block, so later
@@ -218,8 +218,10 @@ namespace TunerFreeMCECore
 	            break;
 	          string programId = line.Substring(startIndex,  endIndex-startIndex);
 	          // Skips episode ids already collected, which can appear on more than one show page.
-	          if (thePrograms.Exists(p1 => p1.ProgramId.Equals(programId)))
-	            continue;
+	          // Pages may be parsed on several pool threads, so the list is used under its lock.
+	          lock (thePrograms)
+	            if (thePrograms.Exists(p1 => p1.ProgramId.Equals(programId)))
+	              continue;
 	            
 	          startDiv = ">";
 	          startIndex = line.IndexOf(startDiv, endIndex);
@@ -290,14 +292,16 @@ namespace TunerFreeMCECore
 	          {
 	            // Double spaces are collapsed first, since the exact pattern allows only single
 	            // separators, for example "20:00 3 Mar 2011".
-	            showDate = DateTime.ParseExact(startDate.Replace("  ", " "), "HH:mm d MMM yyyy", System.Globalization.CultureInfo.CurrentCulture);
+	            showDate = DateTime.ParseExact(startDate.Replace("  ", " "), "HH:mm d MMM yyyy", System.Globalization.CultureInfo.InvariantCulture);
 	          }
 	          catch(Exception) {showDate = DateTime.Now;}	// Date in different format - so just set it
 		          
 	          TVProgram p = new TVProgram(programName, "http://demand.five.tv/"+programId,
 	            episodeName, programImage, plotSummary, providerName, "", showDate, "Five", dfltImage,
 	            programId, "FLASH");
-	          thePrograms.Add(p);
+	          lock (thePrograms)
+	            if (!thePrograms.Exists(p1 => p1.ProgramId.Equals(programId)))
+	              thePrograms.Add(p);
 	        }
 	      }
     	} catch(Exception) {}
@@ -432,7 +436,7 @@ namespace TunerFreeMCECore
     public string getWebPage(string url)
     {
     	// Counts every fetch, including failed ones.
-    	pageCount++;
+    	System.Threading.Interlocked.Increment(ref pageCount);
       return(_prefs.getWebPage(url, 30000));
     }
 

@@ -146,7 +146,7 @@ namespace TunerFreeMCECore
         //grabs a web page
         private string getWebPage(string url)
         {
-            pageCount++;
+            Interlocked.Increment(ref pageCount);
             string responseString = "";
             try
             {
@@ -255,6 +255,7 @@ namespace TunerFreeMCECore
                     // Keeps the query string from "?" onward, which parsePage appends to the
                     // CatchUpData.ashx base address.
                     int postPos = outStr.IndexOf('?', pos);
+                    if (postPos < 0) break;
                     int endPos = outStr.IndexOf("\"", postPos);
                     nextOutLink = cleanString(outStr.Substring(postPos, endPos - postPos));
                     // Skips only consecutive duplicates; the same link that appears again later is
@@ -311,7 +312,7 @@ namespace TunerFreeMCECore
                     // A result of -1 ends the loop; the tbody marker itself sits at position 0, so
                     // 0 can never be a "t_title" match.
                     if (startPos <= 0) break;
-                    processed++;
+                    Interlocked.Increment(ref processed);
                     start2 = "src=\"";
                     startPos2 = outStr.IndexOf(start2, startPos) + start2.Length;
                     start2 = "\"";

@@ -30,6 +30,9 @@ namespace TunerFreeMCECore
             {
                 if (m.priority == 0 && m.expiryDate >= System.DateTime.Now)
                 {
+                    // Kept in the list, so the next message has this one to follow.
+                    currentMessageNumber = expandedList.Count;
+                    expandedList.Add(m);
                     return m;
                 }
                 if (m.expiryDate >= System.DateTime.Now)
@@ -43,6 +46,9 @@ namespace TunerFreeMCECore
                     }
                 }
             }
+            // With no message left to show, an empty one stands in.
+            if (expandedList.Count == 0)
+                expandedList.Add(new MOTD("", "", "", 0, System.DateTime.Now));
             var random = new Random();
             currentMessageNumber = random.Next(0, expandedList.Count);
             return expandedList[currentMessageNumber];
@@ -107,12 +113,13 @@ namespace TunerFreeMCECore
                     File.SetAccessControl(motdFile, fSec);
                 }
                 catch (PlatformNotSupportedException) { } // no Users group to grant to here
+                catch (Exception) { motdListStream.Close(); throw; }
             }
 
             XmlSerializer listSerializer = new XmlSerializer(typeof(List<MOTD>));
 
-            listSerializer.Serialize(motdListStream, motdList);
-            motdListStream.Close();
+            using (motdListStream)
+                listSerializer.Serialize(motdListStream, motdList);
         }
 
         public void downloadLatestMOTD(Preferences prefs)

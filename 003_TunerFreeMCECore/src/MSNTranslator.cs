@@ -129,7 +129,7 @@ namespace TunerFreeMCECore
                         // Page Number
                         int pageNo = 1;
 
-                        page = getWebPage("http://video.uk.msn.com/browse/tv-shows/show?tag=" + genreLink + "?rt=ajax&videocontent=%3CvideoQuery%3E%3CvideoFilter%3E%3Ctype%3ETag%3C%2Ftype%3E%3Ctags%3E%3Ctag+namespace%3D%22series_title%22%3E" + genreLink.Replace('-','+') + "%3C%2Ftag%3E%3Ctag+namespace%3D%22videotype%22%3Etv%3C%2Ftag%3E%3C%2Ftags%3E%3Csource%3EMsn%3C%2Fsource%3E%3CrelatedAlgorithm%3E0%3C%2FrelatedAlgorithm%3E%3CsafetyFilter%3EModerate%3C%2FsafetyFilter%3E%3C%2FvideoFilter%3E%3CvideoSort%3E%3CsortDirection%3EDescending%3C%2FsortDirection%3E%3CsortField%3EDate%3C%2FsortField%3E%3C%2FvideoSort%3E%3C%2FvideoQuery%3E&currentpage=" + pageNo + "&id=ux1_5_1_2_3");
+                        page = getWebPage("http://video.uk.msn.com/browse/tv-shows/show/" + genreLink + "?rt=ajax&videocontent=%3CvideoQuery%3E%3CvideoFilter%3E%3Ctype%3ETag%3C%2Ftype%3E%3Ctags%3E%3Ctag+namespace%3D%22series_title%22%3E" + genreLink.Replace('-','+') + "%3C%2Ftag%3E%3Ctag+namespace%3D%22videotype%22%3Etv%3C%2Ftag%3E%3C%2Ftags%3E%3Csource%3EMsn%3C%2Fsource%3E%3CrelatedAlgorithm%3E0%3C%2FrelatedAlgorithm%3E%3CsafetyFilter%3EModerate%3C%2FsafetyFilter%3E%3C%2FvideoFilter%3E%3CvideoSort%3E%3CsortDirection%3EDescending%3C%2FsortDirection%3E%3CsortField%3EDate%3C%2FsortField%3E%3C%2FvideoSort%3E%3C%2FvideoQuery%3E&currentpage=" + pageNo + "&id=ux1_5_1_2_3");
                         while (page.Contains("data-videoId"))
                         {
                             string[] eps = page.Replace("class=\"item\"", "|").Split('|');
@@ -148,7 +148,7 @@ namespace TunerFreeMCECore
                                     findThis2 = "data-subTitle=\"";
                                     sStart = thisEp.IndexOf(findThis2) + findThis2.Length;
                                     sEnd = thisEp.IndexOf("\"", sStart);
-                                    string msn_description = System.Web.HttpUtility.HtmlDecode(thisEp.Substring(sStart, sEnd - sStart));
+                                    string msn_description = sStart < findThis2.Length ? "" : System.Web.HttpUtility.HtmlDecode(thisEp.Substring(sStart, sEnd - sStart));
 
                                     findThis2 = "data-detailedTitle=\"";
                                     sStart = thisEp.IndexOf(findThis2) + findThis2.Length;

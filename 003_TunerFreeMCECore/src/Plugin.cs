@@ -249,440 +249,450 @@ namespace TunerFreeMCECore
 
                 string configFile = pluginDirectory + "\\config.xml";
 
-                if (File.Exists(configFile))
+                // A plugin whose config or feed can't be read is reported and skipped, so the
+                // plugins after it still run.
+                try
                 {
-                    // Use stream reader to open file as using XMLDocument.Load method will prevent synchronize access to the file
-                    String strDocument;
-                    using (StreamReader reader = File.OpenText(configFile))
+                    if (File.Exists(configFile))
                     {
-                        strDocument = reader.ReadToEnd();
-                        reader.Close();
-                    }
-
-                    configDocument.LoadXml(strDocument);
-
-                    string provider = configDocument.DocumentElement.Attributes["provider"].Value;
-
-                    // Program type
-                    string programType = configDocument.DocumentElement.Attributes["programType"].Value;
-
-                    ProcessingProgressLine = "Processing " + provider;
-                    ProcessingProgress = ProcessingProgressInt + ProcessingProgressLine;
-
-                    // Run parser program first if it has one
-
-                    if (configDocument.DocumentElement.Attributes["parserProgram"] != null)
-                    {
-                        string parserProgram = configDocument.DocumentElement.Attributes["parserProgram"].Value;
-                        // The program path is relative to the plugin folder. It is only run when
-                        // it resolves inside that folder and exists, so a value like "..\x.exe" is
-                        // refused and only reported.
-                        parserProgram = pluginDirectory + "\\" + parserProgram;
-
-                        if (isInsideDirectory(pluginDirectory, parserProgram) && File.Exists(parserProgram))
+                        // Use stream reader to open file as using XMLDocument.Load method will prevent synchronize access to the file
+                        String strDocument;
+                        using (StreamReader reader = File.OpenText(configFile))
                         {
-                            ProcessingProgressLine = "Running " + parserProgram;
-                            ProcessingProgress = ProcessingProgressInt + ProcessingProgressLine;
-
-                            System.Diagnostics.ProcessStartInfo removeChannelsProcess = new System.Diagnostics.ProcessStartInfo(parserProgram);
-                            removeChannelsProcess.WorkingDirectory = pluginDirectory;
-                            removeChannelsProcess.RedirectStandardOutput = false;
-                            System.Diagnostics.Process process = System.Diagnostics.Process.Start(removeChannelsProcess);
-                            // Blocks until the parser program finishes, so any files it writes for
-                            // the feeds below are in place before they are read.
-                            process.WaitForExit();
+                            strDocument = reader.ReadToEnd();
+                            reader.Close();
                         }
-                        else
-                        {
-                            ProcessingProgressInt += "Parser program not found in plugin folder: " + parserProgram + "\n";
-                            ProcessingProgress = ProcessingProgressInt + ProcessingProgressLine;
-                        }
-                    }
-                    
-                    if (configDocument.DocumentElement.Attributes["defaultProgramImage"] != null)
-                    {
-                        theDefaultImage = configDocument.DocumentElement.Attributes["defaultProgramImage"].Value;
-                    }
-                    else
-                    {
-                        theDefaultImage = "";
-                    }
 
-                    // Removing by provider before re-adding keeps re-runs from duplicating
-                    // programmes. Two plugins sharing a provider name replace each other's
-                    // entries.
-                    programList.thePrograms.RemoveAll(p1 => p1.ProgramProvider == provider);
+                        configDocument.LoadXml(strDocument);
 
-                    // Get the node starts and a few other attributes
+                        string provider = configDocument.DocumentElement.Attributes["provider"].Value;
 
-                    string programNodes = getTagValue(configDocument, "programTag");
-                    string titleNodes = getTagValue(configDocument, "titleTag");
-                    string episodeNodes = getTagValue(configDocument, "episodeTag");
-                    string dateNodes = getTagValue(configDocument, "dateTag");
-                    string dateFormat = getTagValue(configDocument, "dateFormat");
-                    string linkNodes = getTagValue(configDocument, "linkTag");
-                    string programTitleNodes = getTagValue(configDocument, "programTitleTag");
-                    string programDescriptionNodes = getTagValue(configDocument, "programDescriptionTag");
-                    string programIconNodes = getTagValue(configDocument, "programIconTag");
-                    string programIdNodes = getTagValue(configDocument, "programIdTag");
+                        // Program type
+                        string programType = configDocument.DocumentElement.Attributes["programType"].Value;
 
-                    string programAttrNode = getTagAttrValue(configDocument, "programTag", "attr");
-                    string titleAttrNode = getTagAttrValue(configDocument, "titleTag", "attr");
-                    string episodeAttrNode = getTagAttrValue(configDocument, "episodeTag", "attr");
-                    string dateAttrNode = getTagAttrValue(configDocument, "dateTag", "attr");
-                    string linkAttrNode = getTagAttrValue(configDocument, "linkTag", "attr");
-                    string programTitleAttrNode = getTagAttrValue(configDocument, "programTitleTag", "attr");
-                    string programDescriptionAttrNode = getTagAttrValue(configDocument, "programDescriptionTag", "attr");
-                    string programIconAttrNode = getTagAttrValue(configDocument, "programIconTag", "attr");
-                    string programIdAttrNode = getTagAttrValue(configDocument, "programIdTag", "attr");
-
-                    string programFindAttrNode = getTagAttrValue(configDocument, "programTag", "findAttr");
-                    string titleFindAttrNode = getTagAttrValue(configDocument, "titleTag", "findAttr");
-                    string episodeFindAttrNode = getTagAttrValue(configDocument, "episodeTag", "findAttr");
-                    string dateFindAttrNode = getTagAttrValue(configDocument, "dateTag", "findAttr");
-                    string linkFindAttrNode = getTagAttrValue(configDocument, "linkTag", "findAttr");
-                    string programTitleFindAttrNode = getTagAttrValue(configDocument, "programTitleTag", "findAttr");
-                    string programDescriptionFindAttrNode = getTagAttrValue(configDocument, "programDescriptionTag", "findAttr");
-                    string programIconFindAttrNode = getTagAttrValue(configDocument, "programIconTag", "findAttr");
-                    string programIdFindAttrNode = getTagAttrValue(configDocument, "programIdTag", "findAttr");
-
-                    string programFindAttrValueNode = getTagAttrValue(configDocument, "programTag", "findAttrVal");
-                    string titleFindAttrValueNode = getTagAttrValue(configDocument, "titleTag", "findAttrVal");
-                    string episodeFindAttrValueNode = getTagAttrValue(configDocument, "episodeTag", "findAttrVal");
-                    string dateFindAttrValueNode = getTagAttrValue(configDocument, "dateTag", "findAttrVal");
-                    string linkFindAttrValueNode = getTagAttrValue(configDocument, "linkTag", "findAttrVal");
-                    string programTitleFindAttrValueNode = getTagAttrValue(configDocument, "programTitleTag", "findAttrVal");
-                    string programDescriptionFindAttrValueNode = getTagAttrValue(configDocument, "programDescriptionTag", "findAttrVal");
-                    string programIconFindAttrValueNode = getTagAttrValue(configDocument, "programIconTag", "findAttrVal");
-                    string programIdFindAttrValueNode = getTagAttrValue(configDocument, "programIdTag", "findAttrVal");
-
-                    // Simple string extraction
-                    string programStart = getTagValue(configDocument, "programStart");
-                    string titleStart = getTagValue(configDocument, "titleStart");
-                    string episodeStart = getTagValue(configDocument, "episodeStart");
-                    string dateStart = getTagValue(configDocument, "dateStart");
-                    dateFormat = getTagValue(configDocument, "dateFormat");
-                    string linkStart = getTagValue(configDocument, "linkStart");
-                    string programTitleStart = getTagValue(configDocument, "programTitleStart");
-                    string programDescriptionStart = getTagValue(configDocument, "programDescriptionStart");
-                    string programIconStart = getTagValue(configDocument, "programIconStart");
-                    string programIdStart = getTagValue(configDocument, "programIdStart");
-
-
-                    string programEnd = getTagValue(configDocument, "programEnd");
-                    string titleEnd = getTagValue(configDocument, "titleEnd");
-                    string episodeEnd = getTagValue(configDocument, "episodeEnd");
-                    string dateEnd = getTagValue(configDocument, "dateEnd");
-                    dateFormat = getTagValue(configDocument, "dateFormat");
-                    string linkEnd = getTagValue(configDocument, "linkEnd");
-                    string programTitleEnd = getTagValue(configDocument, "programTitleEnd");
-                    string programDescriptionEnd = getTagValue(configDocument, "programDescriptionEnd");
-                    string programIconEnd = getTagValue(configDocument, "programIconEnd");
-                    string programIdEnd = getTagValue(configDocument, "programIdEnd");
-
-                    string programStart2 = getTagValue(configDocument, "programStart2");
-                    string titleStart2 = getTagValue(configDocument, "titleStart2");
-                    string episodeStart2 = getTagValue(configDocument, "episodeStart2");
-                    string dateStart2 = getTagValue(configDocument, "dateStart2");
-                    dateFormat = getTagValue(configDocument, "dateFormat");
-                    string linkStart2 = getTagValue(configDocument, "linkStart2");
-                    string programTitleStart2 = getTagValue(configDocument, "programTitleStart2");
-                    string programDescriptionStart2 = getTagValue(configDocument, "programDescriptionStart2");
-                    string programIconStart2 = getTagValue(configDocument, "programIconStart2");
-                    string programIdStart2 = getTagValue(configDocument, "programIdStart2");
-
-
-                    string programEnd2 = getTagValue(configDocument, "programEnd2");
-                    string titleEnd2 = getTagValue(configDocument, "titleEnd2");
-                    string episodeEnd2 = getTagValue(configDocument, "episodeEnd2");
-                    string dateEnd2 = getTagValue(configDocument, "dateEnd2");
-                    dateFormat = getTagValue(configDocument, "dateFormat");
-                    string linkEnd2 = getTagValue(configDocument, "linkEnd2");
-                    string programTitleEnd2 = getTagValue(configDocument, "programTitleEnd2");
-                    string programDescriptionEnd2 = getTagValue(configDocument, "programDescriptionEnd2");
-                    string programIconEnd2 = getTagValue(configDocument, "programIconEnd2");
-                    string programIdEnd2 = getTagValue(configDocument, "programIdEnd2");
-
-                    string channelPrefixTag = getTagValue(configDocument, "channelPrefixTag");
-
-                    // For all the channels in the plugin
-                    XmlNodeList configChannelNodes = configDocument.GetElementsByTagName("channel");
-                    foreach (XmlNode configChannel in configChannelNodes)
-                    {
-                        string channelName = configChannel.Attributes["name"].Value;
-                        ProcessingProgressLine = "Processing " + provider + " (" + channelName + ")";
+                        ProcessingProgressLine = "Processing " + provider;
                         ProcessingProgress = ProcessingProgressInt + ProcessingProgressLine;
 
-                        string channelCode = configChannel.Attributes["code"].Value;
+                        // Run parser program first if it has one
 
-                        // Small logo...
-                        string smallLogo; 
-                        if (configChannel.Attributes["smallLogo"] != null)
+                        if (configDocument.DocumentElement.Attributes["parserProgram"] != null)
                         {
-                            smallLogo = configChannel.Attributes["smallLogo"].Value;
-                        }
-                        else
-                        {
-                            smallLogo = configChannel.Attributes["logo"].Value;
-                        }
+                            string parserProgram = configDocument.DocumentElement.Attributes["parserProgram"].Value;
+                            // The program path is relative to the plugin folder. It is only run when
+                            // it resolves inside that folder and exists, so a value like "..\x.exe" is
+                            // refused and only reported.
+                            parserProgram = pluginDirectory + "\\" + parserProgram;
 
-                        if (!smallLogo.Contains("://"))
-                        {
-                            smallLogo = "file://" + pluginDirectory + "\\" + smallLogo;
-                        }
-
-                        // Get the feed info
-                        string feedUrl = configChannel.Attributes["feed"].Value;
-
-                        // If the feed url and program nodes params exsit, attempt to get the content
-
-                        if (programNodes != "" && feedUrl != "")
-                        {
-                            // Get the page - either local file or web
-                            if (feedUrl.Contains("://"))  // assume web page if http:// or https://
+                            if (isInsideDirectory(pluginDirectory, parserProgram) && File.Exists(parserProgram))
                             {
-                                if (debug == true)
-                                {
-                                    ProcessingProgressInt += "fetching " + feedUrl + "\n";
-                                }
-                                else
-                                {
-                                    ProcessingProgressLine = "Processing " + provider + " (" + channelName + "): downloading from " + feedUrl;
-                                    ProcessingProgress = ProcessingProgressInt + ProcessingProgressLine;
-                                }
-                                // Cookies come from preferences for this URL so sites that need a
-                                // session can be fetched. The timeout is 15000 ms.
-                                CookieContainer cookies = _prefs.GetUriCookieContainer(feedUrl);
-
-                                feedContent = _prefs.getWebPage(feedUrl, 15000, cookies);
-
-                                // Curly apostrophes become plain ones and pound signs become a
-                                // character reference before the text is loaded as XML.
-                                feedContent = feedContent.Replace('’', '\'').Replace("£", "&#163;");
-
-                            }
-                            else // Assume this is a local file
-                            {
-                                // A relative feed is resolved against the plugin folder and read
-                                // only when the result stays inside that folder. Otherwise the
-                                // content is empty and the channel is reported as failed.
-                                feedUrl = pluginDirectory + "\\" + feedUrl;
-                                if (debug == true)
-                                {
-                                    ProcessingProgressInt += "reading local file " + feedUrl + "\n";
-                                }
-                                else
-                                {
-                                    ProcessingProgressLine = "Processing " + provider + " (" + channelName + "): reading from " +  feedUrl;
-                                    ProcessingProgress = ProcessingProgressInt + ProcessingProgressLine;
-                                }
-
-                                if (isInsideDirectory(pluginDirectory, feedUrl))
-                                {
-                                    feedContent = File.ReadAllText(feedUrl, System.Text.Encoding.UTF8);
-                                }
-                                else
-                                {
-                                    feedContent = "";
-                                }
-                                
-                            }
-                            
-                            if (feedContent.Length > 0)
-                            {
-                                ProcessingProgressLine = "Processing " + provider + " (" + channelName + "): loaded " + feedContent.Length + " bytes";
+                                ProcessingProgressLine = "Running " + parserProgram;
                                 ProcessingProgress = ProcessingProgressInt + ProcessingProgressLine;
 
-                                // Load the data into an XMLDocument
-                                XmlReaderSettings settings = new XmlReaderSettings();
-                                // Invalid XML characters in the feed are tolerated instead of
-                                // aborting the load.
-                                settings.CheckCharacters = false;
-
-                                XmlReader myXmlReader = XmlReader.Create(new StringReader(feedContent), settings);
-
-                                contentDocument.Load(myXmlReader);
-
-                                // Namespaces declared by the plugin, used for prefixed tag names
-                                XmlNamespaceManager namespaceManager = new XmlNamespaceManager(contentDocument.NameTable);
-
-                                // Prefixes declared in the config let tag names such as
-                                // "media:thumbnail" be matched by namespace URI in getXMLValue.
-                                XmlNodeList namespaces = configDocument.GetElementsByTagName("namespace");
-                                foreach (XmlNode theNamespace in namespaces)
-                                {
-                                    namespaceManager.AddNamespace(theNamespace.Attributes["name"].Value, theNamespace.InnerText);
-                                }
-
-                                // Get the list of programs
-                                XmlNodeList programNodeList = contentDocument.GetElementsByTagName(programNodes);
-
-                                pageCount = 0;
-                                // Loop through the list of programs
-
-                                foreach (XmlNode programNode in programNodeList)
-                                {
-                                    pageCount++;
-                                    ProcessingProgressLine = "Processing " + provider + " (" + channelName + "): " + pageCount;
-                                    ProcessingProgress = ProcessingProgressInt + ProcessingProgressLine;
-
-                                    // Title
-                                    if (programTitleNodes != "")
-                                    {
-                                        thePrograms = getXMLValue(programNode, programTitleNodes, programTitleAttrNode, programTitleFindAttrNode, programTitleFindAttrValueNode, namespaceManager);
-                                    }
-                                    else
-                                    {
-                                        thePrograms = getStartEndValue(programNode.InnerText, programTitleStart, programTitleEnd, programTitleStart2, programTitleEnd2);
-                                    }
-
-                                    // Episode, if any
-                                    if (episodeNodes != "")
-                                    {
-                                        theEpisode = getXMLValue(programNode, episodeNodes, episodeAttrNode, episodeFindAttrNode, episodeFindAttrValueNode, namespaceManager);
-                                    }
-                                    else
-                                    {
-                                        theEpisode = getStartEndValue(programNode.InnerText, episodeStart, episodeEnd, episodeStart2, episodeEnd2);
-                                    }
-
-                                    // Description
-                                    if (programDescriptionNodes != "")
-                                    {
-                                        theDescription = getXMLValue(programNode, programDescriptionNodes, programDescriptionAttrNode, programDescriptionFindAttrNode, programDescriptionFindAttrValueNode, namespaceManager);
-                                    }
-                                    else
-                                    {
-                                        theDescription = getStartEndValue(programNode.InnerText, programDescriptionStart, programDescriptionEnd, programDescriptionStart2, programDescriptionEnd2);
-                                    }
-                                    // Start time for this program
-                                    DateTime theDateTime = DateTime.Now;
-
-                                    if (dateNodes != "")
-                                    {
-                                        theDate = getXMLValue(programNode, dateNodes, dateAttrNode, dateFindAttrNode, dateFindAttrValueNode, namespaceManager);
-                                    }
-                                    else
-                                    {
-                                        theDate = getStartEndValue(programNode.InnerText, dateStart, dateEnd, dateStart2, dateEnd2);
-                                    }
-
-                                    try
-                                    {
-                                        if (dateFormat != "")
-                                        {
-                                            // Truncates the raw date to the format's length so
-                                            // trailing text such as a time zone is cut off.
-                                            // Example: format "yyyy-MM-dd" (10 chars) turns
-                                            // "2020-01-05T10:00" into "2020-01-05". A shorter
-                                            // string makes Substring throw, and that falls to the
-                                            // catch below.
-                                            theDate = theDate.Substring(0, dateFormat.Length);
-                                            // Parsing uses the current culture, so month and day
-                                            // names in the format must match the machine's
-                                            // language.
-                                            theDateTime = DateTime.ParseExact(theDate, dateFormat, System.Globalization.CultureInfo.CurrentCulture);
-                                        }
-                                        else
-                                        {
-                                            theDateTime = DateTime.Parse(theDate);
-                                        }
-                                    }
-                                    catch (Exception e)
-                                    {
-                                        if (debug == true)
-                                        {
-                                            ProcessingProgressInt += e.ToString();
-                                        }
-                                    }
-
-                                    // Link
-                                    if (linkNodes != "")
-                                    {
-                                        theLink = getXMLValue(programNode, linkNodes, linkAttrNode, linkFindAttrNode, linkFindAttrValueNode, namespaceManager);
-                                    }
-                                    else
-                                    {
-                                        theLink = getStartEndValue(programNode.InnerText, linkStart, linkEnd, linkStart2, linkEnd2);
-                                    }
-
-                                    // Program icon
-                                    if (programIconNodes != "")
-                                    {
-                                        theProgramIcon = getXMLValue(programNode, programIconNodes, programIconAttrNode, programIconFindAttrNode, programIconFindAttrValueNode, namespaceManager);
-                                    }
-                                    else
-                                    {
-                                        theProgramIcon = getStartEndValue(programNode.InnerText, programIconStart, programIconEnd, programIconStart2, programIconEnd2);
-                                    }
-
-                                    // The fallback order is feed icon, then the plugin's
-                                    // defaultProgramImage, then the built-in NoIcon resource.
-                                    if (theProgramIcon == "")
-                                    {
-                                        if (theDefaultImage != "")
-                                        {
-                                            theProgramIcon = theDefaultImage;
-                                        }
-                                        else
-                                        {
-                                            theProgramIcon = "resx://TunerFreeMCE/TunerFreeMCE.Resources/NoIcon";
-                                        }
-                                    }
-
-                                    // Values without a scheme are treated as files relative to the
-                                    // plugin folder.
-                                    if (!theProgramIcon.Contains("://"))
-                                    {
-                                        theProgramIcon = "file://" + pluginDirectory + "\\" + theProgramIcon;
-                                    }
-
-                                    // Program id
-                                    if (programIdNodes != "")
-                                    {
-                                        theProgramId = getXMLValue(programNode, programIdNodes, programIdAttrNode, programIdFindAttrNode, programIdFindAttrValueNode, namespaceManager);
-                                    }
-                                    else
-                                    {
-                                        theProgramId = getStartEndValue(programNode.InnerText, programIdStart, programIdEnd, programIdStart2, programIdEnd2);
-                                    }
-
-                                    // Channel prefix tag
-                                    string channelPrefix;
-                                    if (channelPrefixTag != "")
-                                    {
-                                        // The prefix is plain inner text from the named tag. It is
-                                        // prepended to the channel code so one feed can split
-                                        // programmes across channels.
-                                        channelPrefix = getXMLValue(programNode, channelPrefixTag, "", "", "", namespaceManager);
-                                    }
-                                    else
-                                    {
-                                        channelPrefix = "";
-                                    }
-
-                                    // Now it's all parsed, just add it to the list
-
-                                    TVProgram thisProgram = new TVProgram(thePrograms, theLink, theEpisode, theProgramIcon, theDescription, provider, "", theDateTime, channelPrefix + channelCode, smallLogo, theProgramId, programType);
-
-                                    programList.Add(thisProgram);
-                                }
+                                System.Diagnostics.ProcessStartInfo removeChannelsProcess = new System.Diagnostics.ProcessStartInfo(parserProgram);
+                                removeChannelsProcess.WorkingDirectory = pluginDirectory;
+                                removeChannelsProcess.RedirectStandardOutput = false;
+                                // Blocks until the parser program finishes, so any files it writes for
+                                // the feeds below are in place before they are read.
+                                using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(removeChannelsProcess))
+                                    process.WaitForExit();
                             }
                             else
                             {
-                                ProcessingProgressInt += "Failed. No feed content";
+                                ProcessingProgressInt += "Parser program not found in plugin folder: " + parserProgram + "\n";
+                                ProcessingProgress = ProcessingProgressInt + ProcessingProgressLine;
+                            }
+                        }
+                    
+                        if (configDocument.DocumentElement.Attributes["defaultProgramImage"] != null)
+                        {
+                            theDefaultImage = configDocument.DocumentElement.Attributes["defaultProgramImage"].Value;
+                        }
+                        else
+                        {
+                            theDefaultImage = "";
+                        }
+
+                        // Removing by provider before re-adding keeps re-runs from duplicating
+                        // programmes. Two plugins sharing a provider name replace each other's
+                        // entries.
+                        programList.thePrograms.RemoveAll(p1 => p1.ProgramProvider == provider);
+
+                        // Get the node starts and a few other attributes
+
+                        string programNodes = getTagValue(configDocument, "programTag");
+                        string titleNodes = getTagValue(configDocument, "titleTag");
+                        string episodeNodes = getTagValue(configDocument, "episodeTag");
+                        string dateNodes = getTagValue(configDocument, "dateTag");
+                        string dateFormat = getTagValue(configDocument, "dateFormat");
+                        string linkNodes = getTagValue(configDocument, "linkTag");
+                        string programTitleNodes = getTagValue(configDocument, "programTitleTag");
+                        string programDescriptionNodes = getTagValue(configDocument, "programDescriptionTag");
+                        string programIconNodes = getTagValue(configDocument, "programIconTag");
+                        string programIdNodes = getTagValue(configDocument, "programIdTag");
+
+                        string programAttrNode = getTagAttrValue(configDocument, "programTag", "attr");
+                        string titleAttrNode = getTagAttrValue(configDocument, "titleTag", "attr");
+                        string episodeAttrNode = getTagAttrValue(configDocument, "episodeTag", "attr");
+                        string dateAttrNode = getTagAttrValue(configDocument, "dateTag", "attr");
+                        string linkAttrNode = getTagAttrValue(configDocument, "linkTag", "attr");
+                        string programTitleAttrNode = getTagAttrValue(configDocument, "programTitleTag", "attr");
+                        string programDescriptionAttrNode = getTagAttrValue(configDocument, "programDescriptionTag", "attr");
+                        string programIconAttrNode = getTagAttrValue(configDocument, "programIconTag", "attr");
+                        string programIdAttrNode = getTagAttrValue(configDocument, "programIdTag", "attr");
+
+                        string programFindAttrNode = getTagAttrValue(configDocument, "programTag", "findAttr");
+                        string titleFindAttrNode = getTagAttrValue(configDocument, "titleTag", "findAttr");
+                        string episodeFindAttrNode = getTagAttrValue(configDocument, "episodeTag", "findAttr");
+                        string dateFindAttrNode = getTagAttrValue(configDocument, "dateTag", "findAttr");
+                        string linkFindAttrNode = getTagAttrValue(configDocument, "linkTag", "findAttr");
+                        string programTitleFindAttrNode = getTagAttrValue(configDocument, "programTitleTag", "findAttr");
+                        string programDescriptionFindAttrNode = getTagAttrValue(configDocument, "programDescriptionTag", "findAttr");
+                        string programIconFindAttrNode = getTagAttrValue(configDocument, "programIconTag", "findAttr");
+                        string programIdFindAttrNode = getTagAttrValue(configDocument, "programIdTag", "findAttr");
+
+                        string programFindAttrValueNode = getTagAttrValue(configDocument, "programTag", "findAttrVal");
+                        string titleFindAttrValueNode = getTagAttrValue(configDocument, "titleTag", "findAttrVal");
+                        string episodeFindAttrValueNode = getTagAttrValue(configDocument, "episodeTag", "findAttrVal");
+                        string dateFindAttrValueNode = getTagAttrValue(configDocument, "dateTag", "findAttrVal");
+                        string linkFindAttrValueNode = getTagAttrValue(configDocument, "linkTag", "findAttrVal");
+                        string programTitleFindAttrValueNode = getTagAttrValue(configDocument, "programTitleTag", "findAttrVal");
+                        string programDescriptionFindAttrValueNode = getTagAttrValue(configDocument, "programDescriptionTag", "findAttrVal");
+                        string programIconFindAttrValueNode = getTagAttrValue(configDocument, "programIconTag", "findAttrVal");
+                        string programIdFindAttrValueNode = getTagAttrValue(configDocument, "programIdTag", "findAttrVal");
+
+                        // Simple string extraction
+                        string programStart = getTagValue(configDocument, "programStart");
+                        string titleStart = getTagValue(configDocument, "titleStart");
+                        string episodeStart = getTagValue(configDocument, "episodeStart");
+                        string dateStart = getTagValue(configDocument, "dateStart");
+                        dateFormat = getTagValue(configDocument, "dateFormat");
+                        string linkStart = getTagValue(configDocument, "linkStart");
+                        string programTitleStart = getTagValue(configDocument, "programTitleStart");
+                        string programDescriptionStart = getTagValue(configDocument, "programDescriptionStart");
+                        string programIconStart = getTagValue(configDocument, "programIconStart");
+                        string programIdStart = getTagValue(configDocument, "programIdStart");
+
+
+                        string programEnd = getTagValue(configDocument, "programEnd");
+                        string titleEnd = getTagValue(configDocument, "titleEnd");
+                        string episodeEnd = getTagValue(configDocument, "episodeEnd");
+                        string dateEnd = getTagValue(configDocument, "dateEnd");
+                        dateFormat = getTagValue(configDocument, "dateFormat");
+                        string linkEnd = getTagValue(configDocument, "linkEnd");
+                        string programTitleEnd = getTagValue(configDocument, "programTitleEnd");
+                        string programDescriptionEnd = getTagValue(configDocument, "programDescriptionEnd");
+                        string programIconEnd = getTagValue(configDocument, "programIconEnd");
+                        string programIdEnd = getTagValue(configDocument, "programIdEnd");
+
+                        string programStart2 = getTagValue(configDocument, "programStart2");
+                        string titleStart2 = getTagValue(configDocument, "titleStart2");
+                        string episodeStart2 = getTagValue(configDocument, "episodeStart2");
+                        string dateStart2 = getTagValue(configDocument, "dateStart2");
+                        dateFormat = getTagValue(configDocument, "dateFormat");
+                        string linkStart2 = getTagValue(configDocument, "linkStart2");
+                        string programTitleStart2 = getTagValue(configDocument, "programTitleStart2");
+                        string programDescriptionStart2 = getTagValue(configDocument, "programDescriptionStart2");
+                        string programIconStart2 = getTagValue(configDocument, "programIconStart2");
+                        string programIdStart2 = getTagValue(configDocument, "programIdStart2");
+
+
+                        string programEnd2 = getTagValue(configDocument, "programEnd2");
+                        string titleEnd2 = getTagValue(configDocument, "titleEnd2");
+                        string episodeEnd2 = getTagValue(configDocument, "episodeEnd2");
+                        string dateEnd2 = getTagValue(configDocument, "dateEnd2");
+                        dateFormat = getTagValue(configDocument, "dateFormat");
+                        string linkEnd2 = getTagValue(configDocument, "linkEnd2");
+                        string programTitleEnd2 = getTagValue(configDocument, "programTitleEnd2");
+                        string programDescriptionEnd2 = getTagValue(configDocument, "programDescriptionEnd2");
+                        string programIconEnd2 = getTagValue(configDocument, "programIconEnd2");
+                        string programIdEnd2 = getTagValue(configDocument, "programIdEnd2");
+
+                        string channelPrefixTag = getTagValue(configDocument, "channelPrefixTag");
+
+                        // For all the channels in the plugin
+                        XmlNodeList configChannelNodes = configDocument.GetElementsByTagName("channel");
+                        foreach (XmlNode configChannel in configChannelNodes)
+                        {
+                            string channelName = configChannel.Attributes["name"].Value;
+                            ProcessingProgressLine = "Processing " + provider + " (" + channelName + ")";
+                            ProcessingProgress = ProcessingProgressInt + ProcessingProgressLine;
+
+                            string channelCode = configChannel.Attributes["code"].Value;
+
+                            // Small logo...
+                            string smallLogo; 
+                            if (configChannel.Attributes["smallLogo"] != null)
+                            {
+                                smallLogo = configChannel.Attributes["smallLogo"].Value;
+                            }
+                            else
+                            {
+                                smallLogo = configChannel.Attributes["logo"].Value;
                             }
 
+                            if (!smallLogo.Contains("://"))
+                            {
+                                smallLogo = "file://" + pluginDirectory + "\\" + smallLogo;
+                            }
 
-                            ProcessingProgressInt = ProcessingProgressInt + ProcessingProgressLine + "\n";
-                            ProcessingProgress = ProcessingProgressInt;
+                            // Get the feed info
+                            string feedUrl = configChannel.Attributes["feed"].Value;
+
+                            // If the feed url and program nodes params exsit, attempt to get the content
+
+                            if (programNodes != "" && feedUrl != "")
+                            {
+                                // Get the page - either local file or web
+                                if (feedUrl.Contains("://"))  // assume web page if http:// or https://
+                                {
+                                    if (debug == true)
+                                    {
+                                        ProcessingProgressInt += "fetching " + feedUrl + "\n";
+                                    }
+                                    else
+                                    {
+                                        ProcessingProgressLine = "Processing " + provider + " (" + channelName + "): downloading from " + feedUrl;
+                                        ProcessingProgress = ProcessingProgressInt + ProcessingProgressLine;
+                                    }
+                                    // Cookies come from preferences for this URL so sites that need a
+                                    // session can be fetched. The timeout is 15000 ms.
+                                    CookieContainer cookies = _prefs.GetUriCookieContainer(feedUrl);
+
+                                    feedContent = _prefs.getWebPage(feedUrl, 15000, cookies);
+
+                                    // Curly apostrophes become plain ones and pound signs become a
+                                    // character reference before the text is loaded as XML.
+                                    feedContent = feedContent.Replace('’', '\'').Replace("£", "&#163;");
+
+                                }
+                                else // Assume this is a local file
+                                {
+                                    // A relative feed is resolved against the plugin folder and read
+                                    // only when the result stays inside that folder. Otherwise the
+                                    // content is empty and the channel is reported as failed.
+                                    feedUrl = pluginDirectory + "\\" + feedUrl;
+                                    if (debug == true)
+                                    {
+                                        ProcessingProgressInt += "reading local file " + feedUrl + "\n";
+                                    }
+                                    else
+                                    {
+                                        ProcessingProgressLine = "Processing " + provider + " (" + channelName + "): reading from " +  feedUrl;
+                                        ProcessingProgress = ProcessingProgressInt + ProcessingProgressLine;
+                                    }
+
+                                    if (isInsideDirectory(pluginDirectory, feedUrl))
+                                    {
+                                        feedContent = File.ReadAllText(feedUrl, System.Text.Encoding.UTF8);
+                                    }
+                                    else
+                                    {
+                                        feedContent = "";
+                                    }
+                                
+                                }
+                            
+                                if (feedContent.Length > 0)
+                                {
+                                    ProcessingProgressLine = "Processing " + provider + " (" + channelName + "): loaded " + feedContent.Length + " bytes";
+                                    ProcessingProgress = ProcessingProgressInt + ProcessingProgressLine;
+
+                                    // Load the data into an XMLDocument
+                                    XmlReaderSettings settings = new XmlReaderSettings();
+                                    // Invalid XML characters in the feed are tolerated instead of
+                                    // aborting the load.
+                                    settings.CheckCharacters = false;
+
+                                    XmlReader myXmlReader = XmlReader.Create(new StringReader(feedContent), settings);
+
+                                    contentDocument.Load(myXmlReader);
+
+                                    // Namespaces declared by the plugin, used for prefixed tag names
+                                    XmlNamespaceManager namespaceManager = new XmlNamespaceManager(contentDocument.NameTable);
+
+                                    // Prefixes declared in the config let tag names such as
+                                    // "media:thumbnail" be matched by namespace URI in getXMLValue.
+                                    XmlNodeList namespaces = configDocument.GetElementsByTagName("namespace");
+                                    foreach (XmlNode theNamespace in namespaces)
+                                    {
+                                        namespaceManager.AddNamespace(theNamespace.Attributes["name"].Value, theNamespace.InnerText);
+                                    }
+
+                                    // Get the list of programs
+                                    XmlNodeList programNodeList = contentDocument.GetElementsByTagName(programNodes);
+
+                                    pageCount = 0;
+                                    // Loop through the list of programs
+
+                                    foreach (XmlNode programNode in programNodeList)
+                                    {
+                                        pageCount++;
+                                        ProcessingProgressLine = "Processing " + provider + " (" + channelName + "): " + pageCount;
+                                        ProcessingProgress = ProcessingProgressInt + ProcessingProgressLine;
+
+                                        // Title
+                                        if (programTitleNodes != "")
+                                        {
+                                            thePrograms = getXMLValue(programNode, programTitleNodes, programTitleAttrNode, programTitleFindAttrNode, programTitleFindAttrValueNode, namespaceManager);
+                                        }
+                                        else
+                                        {
+                                            thePrograms = getStartEndValue(programNode.InnerText, programTitleStart, programTitleEnd, programTitleStart2, programTitleEnd2);
+                                        }
+
+                                        // Episode, if any
+                                        if (episodeNodes != "")
+                                        {
+                                            theEpisode = getXMLValue(programNode, episodeNodes, episodeAttrNode, episodeFindAttrNode, episodeFindAttrValueNode, namespaceManager);
+                                        }
+                                        else
+                                        {
+                                            theEpisode = getStartEndValue(programNode.InnerText, episodeStart, episodeEnd, episodeStart2, episodeEnd2);
+                                        }
+
+                                        // Description
+                                        if (programDescriptionNodes != "")
+                                        {
+                                            theDescription = getXMLValue(programNode, programDescriptionNodes, programDescriptionAttrNode, programDescriptionFindAttrNode, programDescriptionFindAttrValueNode, namespaceManager);
+                                        }
+                                        else
+                                        {
+                                            theDescription = getStartEndValue(programNode.InnerText, programDescriptionStart, programDescriptionEnd, programDescriptionStart2, programDescriptionEnd2);
+                                        }
+                                        // Start time for this program
+                                        DateTime theDateTime = DateTime.Now;
+
+                                        if (dateNodes != "")
+                                        {
+                                            theDate = getXMLValue(programNode, dateNodes, dateAttrNode, dateFindAttrNode, dateFindAttrValueNode, namespaceManager);
+                                        }
+                                        else
+                                        {
+                                            theDate = getStartEndValue(programNode.InnerText, dateStart, dateEnd, dateStart2, dateEnd2);
+                                        }
+
+                                        try
+                                        {
+                                            if (dateFormat != "")
+                                            {
+                                                // Truncates the raw date to the format's length so
+                                                // trailing text such as a time zone is cut off.
+                                                // Example: format "yyyy-MM-dd" (10 chars) turns
+                                                // "2020-01-05T10:00" into "2020-01-05". A shorter
+                                                // string makes Substring throw, and that falls to the
+                                                // catch below.
+                                                theDate = theDate.Substring(0, dateFormat.Length);
+                                                // Parsing uses the current culture, so month and day
+                                                // names in the format must match the machine's
+                                                // language.
+                                                theDateTime = DateTime.ParseExact(theDate, dateFormat, System.Globalization.CultureInfo.CurrentCulture);
+                                            }
+                                            else
+                                            {
+                                                theDateTime = DateTime.Parse(theDate);
+                                            }
+                                        }
+                                        catch (Exception e)
+                                        {
+                                            if (debug == true)
+                                            {
+                                                ProcessingProgressInt += e.ToString();
+                                            }
+                                        }
+
+                                        // Link
+                                        if (linkNodes != "")
+                                        {
+                                            theLink = getXMLValue(programNode, linkNodes, linkAttrNode, linkFindAttrNode, linkFindAttrValueNode, namespaceManager);
+                                        }
+                                        else
+                                        {
+                                            theLink = getStartEndValue(programNode.InnerText, linkStart, linkEnd, linkStart2, linkEnd2);
+                                        }
+
+                                        // Program icon
+                                        if (programIconNodes != "")
+                                        {
+                                            theProgramIcon = getXMLValue(programNode, programIconNodes, programIconAttrNode, programIconFindAttrNode, programIconFindAttrValueNode, namespaceManager);
+                                        }
+                                        else
+                                        {
+                                            theProgramIcon = getStartEndValue(programNode.InnerText, programIconStart, programIconEnd, programIconStart2, programIconEnd2);
+                                        }
+
+                                        // The fallback order is feed icon, then the plugin's
+                                        // defaultProgramImage, then the built-in NoIcon resource.
+                                        if (theProgramIcon == "")
+                                        {
+                                            if (theDefaultImage != "")
+                                            {
+                                                theProgramIcon = theDefaultImage;
+                                            }
+                                            else
+                                            {
+                                                theProgramIcon = "resx://TunerFreeMCE/TunerFreeMCE.Resources/NoIcon";
+                                            }
+                                        }
+
+                                        // Values without a scheme are treated as files relative to the
+                                        // plugin folder.
+                                        if (!theProgramIcon.Contains("://"))
+                                        {
+                                            theProgramIcon = "file://" + pluginDirectory + "\\" + theProgramIcon;
+                                        }
+
+                                        // Program id
+                                        if (programIdNodes != "")
+                                        {
+                                            theProgramId = getXMLValue(programNode, programIdNodes, programIdAttrNode, programIdFindAttrNode, programIdFindAttrValueNode, namespaceManager);
+                                        }
+                                        else
+                                        {
+                                            theProgramId = getStartEndValue(programNode.InnerText, programIdStart, programIdEnd, programIdStart2, programIdEnd2);
+                                        }
+
+                                        // Channel prefix tag
+                                        string channelPrefix;
+                                        if (channelPrefixTag != "")
+                                        {
+                                            // The prefix is plain inner text from the named tag. It is
+                                            // prepended to the channel code so one feed can split
+                                            // programmes across channels.
+                                            channelPrefix = getXMLValue(programNode, channelPrefixTag, "", "", "", namespaceManager);
+                                        }
+                                        else
+                                        {
+                                            channelPrefix = "";
+                                        }
+
+                                        // Now it's all parsed, just add it to the list
+
+                                        TVProgram thisProgram = new TVProgram(thePrograms, theLink, theEpisode, theProgramIcon, theDescription, provider, "", theDateTime, channelPrefix + channelCode, smallLogo, theProgramId, programType);
+
+                                        programList.Add(thisProgram);
+                                    }
+                                }
+                                else
+                                {
+                                    ProcessingProgressInt += "Failed. No feed content";
+                                }
+
+
+                                ProcessingProgressInt = ProcessingProgressInt + ProcessingProgressLine + "\n";
+                                ProcessingProgress = ProcessingProgressInt;
+                            }
                         }
                     }
-                }
 
-                else
+                    else
+                    {
+                        ProcessingProgressInt = ProcessingProgressInt + "Failed. No feed config file:" + configFile;
+                        ProcessingProgress = ProcessingProgressInt;
+                    }
+                }
+                catch (Exception ex)
                 {
-                    ProcessingProgressInt = ProcessingProgressInt + "Failed. No feed config file:" + configFile;
+                    ProcessingProgressInt = ProcessingProgressInt + "Failed. " + configFile + ": " + ex.Message + "\n";
                     ProcessingProgress = ProcessingProgressInt;
                 }
 

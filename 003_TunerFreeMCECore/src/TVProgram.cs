@@ -53,12 +53,12 @@ namespace TunerFreeMCECore
             isLoaded = false;
             programNamesIsLoaded = false;
 
-            // Only the default location sets theFile2; with an override it keeps its previous
-            // value.
+            // An override moves only the programme list; the names stay in the default location,
+            // where the add-in reads them.
+            theFile2 = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\MelriLio\\TunerFreeMCE\\programNames.dat";
             if (cacheOverride == "")
             {
                 theFile = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\MelriLio\\TunerFreeMCE\\programList.dat";
-                theFile2 = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\MelriLio\\TunerFreeMCE\\programNames.dat";
             }
             else
             {
@@ -235,11 +235,12 @@ namespace TunerFreeMCECore
                     System.IO.File.SetAccessControl(theFile, fsec);
                 }
                 catch (PlatformNotSupportedException) { } // no Users group to grant to here
+                catch (Exception) { fs.Close(); throw; }
 
             }
             XmlSerializer xw = new XmlSerializer(typeof(List<TVProgram>));
-            xw.Serialize(fs, thePrograms);
-            fs.Close();
+            using (fs)
+                xw.Serialize(fs, thePrograms);
             //also sort
             thePrograms.Sort((p1, p2) =>
             {
@@ -281,11 +282,12 @@ namespace TunerFreeMCECore
                     System.IO.File.SetAccessControl(theFile2, fsec);
                 }
                 catch (PlatformNotSupportedException) { } // no Users group to grant to here
+                catch (Exception) { fs.Close(); throw; }
 
             }
             XmlSerializer xw = new XmlSerializer(typeof(List<TVProgramLite>));
-            xw.Serialize(fs, theProgramNames);
-            fs.Close();
+            using (fs)
+                xw.Serialize(fs, theProgramNames);
         }
     }
 

@@ -59,9 +59,8 @@ namespace TunerFreeMCECore
 
         private string getWebPage(string url)
         {
-            // pageCount and processed are bumped from several threads without locking, so under
-            // the threaded load they may undercount.
-            pageCount++;
+            // pageCount and processed are bumped from several threads, so through Interlocked.
+            Interlocked.Increment(ref pageCount);
             string webPage = "";
             try
             {
@@ -584,8 +583,11 @@ namespace TunerFreeMCECore
             }
 
             int startCount = listIn.thePrograms.Count;
-            // Unlike the TV path, radio pruning has no threshold: an empty fetch removes every
-            // entry for this provider.
+            // As on the TV path, entries are pruned only when this pass returned more than 10% of
+            // those already held, so a failed or empty fetch keeps them.
+            int startPrograms = 1;
+            listIn.thePrograms.ForEach(p1 => { if (p1.ProgramProvider == provider) startPrograms++; });
+            if ((theBBCPrograms.Count * 100 / startPrograms) > 10)
             listIn.thePrograms.RemoveAll(p1 =>
             {
                 return ((p1.ProgramProvider == provider) &&
@@ -692,7 +694,7 @@ namespace TunerFreeMCECore
                 {
                     break;
                 }
-                processed++;
+                Interlocked.Increment(ref processed);
                 startPos += parseStartText.Length;
                 endPos = startPos;
 
@@ -718,10 +720,12 @@ namespace TunerFreeMCECore
                 // Category feeds repeat programmes already read from channel feeds; skipping known
                 // ids keeps them from being entered again under a generic channel. Channel feeds
                 // are never deduplicated this way.
-                if ((type == "category") && (theBBCPrograms.Exists(p2 => p2.ProgramId == id)))
-                {
-                    continue;
-                }
+                // Feeds are read on several threads at once, so the list is used under its lock.
+                lock (theBBCPrograms)
+                    if ((type == "category") && (theBBCPrograms.Exists(p2 => p2.ProgramId == id)))
+                    {
+                        continue;
+                    }
 
                 parseItem = "<media:thumbnail url=\"";
                 yStart = webPage.IndexOf(parseItem, startPos);
@@ -843,7 +847,8 @@ namespace TunerFreeMCECore
                 string mmsURL = prefs.installedDirectory + iPlayerFile + "?id=" + id + "&title=" + System.Web.HttpUtility.UrlEncode(programText) + "&episode=" + System.Web.HttpUtility.UrlEncode(episodeText) + "&BBC_UID=" + BBC_UID;
                 TVProgram p1 = new TVProgram(programText + adderTitle, mmsURL, progIDText, imageURLText, episodeText, byprovider, "", updatedText, channel, logoURLText, id, "FLASH");
 
-                theBBCPrograms.Add(p1);
+                lock (theBBCPrograms)
+                    theBBCPrograms.Add(p1);
 
             }
 

@@ -278,6 +278,11 @@ namespace TunerFreeMCECacheBuilder
                                 {
                                     System.IO.Directory.CreateDirectory(plugin.additionalPluginsDirectory);
                                 }
+                                // A copy moved there by an earlier run is replaced by this one.
+                                if (System.IO.Directory.Exists(plugin.additionalPluginsDirectory + @"\" + presentDirectoryShortName))
+                                {
+                                    System.IO.Directory.Delete(plugin.additionalPluginsDirectory + @"\" + presentDirectoryShortName, true);
+                                }
                                 System.IO.Directory.Move(presentDirectory, plugin.additionalPluginsDirectory + @"\" + presentDirectoryShortName);
                             }
                         }
@@ -361,6 +366,10 @@ namespace TunerFreeMCECacheBuilder
                                 Console.Write(output + plugin.ProcessingProgress);
                                 Thread.Sleep(1000);
                             }
+                            // isLoaded can be set before the worker has returned and reassigned
+                            // myList. Joining makes sure the list is saved, and the next source
+                            // starts, from the updated one.
+                            pluginThread.Join();
                             // The list is saved after each source, in every mode, so a later
                             // failure keeps the earlier sources' results.
                             myList.WriteToFile();
@@ -373,11 +382,6 @@ namespace TunerFreeMCECacheBuilder
                                 Console.Clear();
                                 Console.Write(output);
                             }
-
-                            // isLoaded can be set before the worker has returned and reassigned
-                            // myList. Joining makes sure the next source starts from the updated
-                            // list.
-                            pluginThread.Join();
                         }
                         catch (Exception e)
                         {
@@ -407,6 +411,7 @@ namespace TunerFreeMCECacheBuilder
                                     Console.Write(output + hulu.processingState + "Processing: " + hulu.processed);
                                     Thread.Sleep(1000);
                                 }
+                                huluThread.Join();
                                 myList.WriteToFile();
                                 if (normalMode)
                                 {
@@ -417,8 +422,6 @@ namespace TunerFreeMCECacheBuilder
                                     Console.Clear();
                                     Console.Write(output);
                                 }
-
-                                huluThread.Join();
                             }
                             catch (Exception e)
                             {
@@ -452,6 +455,7 @@ namespace TunerFreeMCECacheBuilder
                                     Console.Write(output + "Processing: " + bbc.processed);
                                     Thread.Sleep(1000);
                                 }
+                                bbcRadioThread.Join();
                                 myList.WriteToFile();
                                 if (normalMode)
                                 {
@@ -462,9 +466,6 @@ namespace TunerFreeMCECacheBuilder
                                     Console.Clear();
                                     Console.Write(output);
                                 }
-
-                                bbcRadioThread.Join();
-
                             }
                             catch (Exception e)
                             {
@@ -497,6 +498,7 @@ namespace TunerFreeMCECacheBuilder
                                     Console.Write(output + "Processing: " + bbc.processed);
                                     Thread.Sleep(1000);
                                 }
+                                bbcThread.Join();
                                 myList.WriteToFile();
                                 if (normalMode)
                                 {
@@ -507,8 +509,6 @@ namespace TunerFreeMCECacheBuilder
                                     Console.Clear();
                                     Console.Write(output);
                                 }
-
-                                bbcThread.Join();
                             }
                             catch (Exception e)
                             {
@@ -539,6 +539,7 @@ namespace TunerFreeMCECacheBuilder
                                     Console.Write(output + "Processing: " + itv.processed);
                                     Thread.Sleep(1000);
                                 }
+                                itvThread.Join();
                                 myList.WriteToFile();
                                 if (normalMode)
                                 {
@@ -549,8 +550,6 @@ namespace TunerFreeMCECacheBuilder
                                     Console.Clear();
                                     Console.Write(output);
                                 }
-
-                                itvThread.Join();
                             }
                             catch (Exception e)
                             {
@@ -580,6 +579,7 @@ namespace TunerFreeMCECacheBuilder
                                     Console.Write(output + "Processing: " + c4.processed);
                                     Thread.Sleep(1000);
                                 }
+                                channel4Thread.Join();
                                 myList.WriteToFile();
                                 if (normalMode)
                                 {
@@ -590,8 +590,6 @@ namespace TunerFreeMCECacheBuilder
                                     Console.Clear();
                                     Console.Write(output);
                                 }
-
-                                channel4Thread.Join();
                             }
                             catch (Exception e)
                             {
@@ -622,6 +620,7 @@ namespace TunerFreeMCECacheBuilder
                                     Console.Write(output + "Processing: " + msn.processed);
                                     Thread.Sleep(1000);
                                 }
+                                msnThread.Join();
                                 myList.WriteToFile();
                                 if (normalMode)
                                 {
@@ -632,8 +631,6 @@ namespace TunerFreeMCECacheBuilder
                                     Console.Clear();
                                     Console.Write(output);
                                 }
-
-                                msnThread.Join();
                             }
                             catch (Exception e)
                             {
@@ -664,6 +661,7 @@ namespace TunerFreeMCECacheBuilder
                                     Console.Write(output + "Processing: " + five.processed);
                                     Thread.Sleep(1000);
                                 }
+                                fiveThread.Join();
                                 myList.WriteToFile();
                                 if (normalMode)
                                 {
@@ -674,8 +672,6 @@ namespace TunerFreeMCECacheBuilder
                                     Console.Clear();
                                     Console.Write(output);
                                 }
-
-                                fiveThread.Join();
                             }
                             catch (Exception e)
                             {

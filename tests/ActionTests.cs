@@ -127,7 +127,7 @@ namespace TunerFreeMCE.Tests
                 host.NextDialogResult = (DialogResult)101;
                 list.checkNewVersion();
                 Assert.Equal(2, host.DialogsShown.Count);
-                Assert.Equal(DateTime.Now.Date.AddDays(1), Machine.Settings().remindDate.Date);
+                Assert.Equal(DateTime.Now.Date.AddDays(1), Machine.Settings().remindDate);
                 list = new EnormoList(session);
                 list.checkNewVersion();
                 Assert.Equal(2, host.DialogsShown.Count);
@@ -172,6 +172,18 @@ namespace TunerFreeMCE.Tests
             string first = messages.MOTDTitle;
             messages.nextMessage();
             Assert.Equal(new[] { "Plug-ins", "Welcome" }, new[] { first, messages.MOTDTitle }.OrderBy(t => t));
+
+            // Only a message of priority 0, then none left to show.
+            string motd = Path.Combine(Machine.DataFolder, "MillieSoft", "TunerFreeMCE", "TunerFreeMOTD.dat");
+            string only = "<ArrayOfMOTD><MOTD><messageText>Only this</messageText><messageTitle>Notice</messageTitle><imageURL /><priority>0</priority><expiryDate>{0}</expiryDate></MOTD></ArrayOfMOTD>";
+            File.WriteAllText(motd, string.Format(only, DateTime.Now.AddDays(1).ToString("s")));
+            messages = new EnormoList(session).MOTDUI;
+            messages.nextMessage();
+            Assert.Equal("Notice", messages.MOTDTitle);
+            File.WriteAllText(motd, string.Format(only, DateTime.Now.AddDays(-1).ToString("s")));
+            messages = new EnormoList(session).MOTDUI;
+            messages.nextMessage();
+            Assert.Equal("", messages.MOTDMessage);
         }
 
         [Fact]
@@ -192,6 +204,8 @@ namespace TunerFreeMCE.Tests
             list.setChannel("EPISODES:EastEnders:C:bbc_one");
             Assert.Equal("http://www.thetvdb.com/banners/fanart/original/71470-1.jpg", list.BackgroundPicture.Source);
             Assert.Contains("GET http://www.thetvdb.com/api/GetSeries.php?seriesname=EastEnders", Machine.Requests);
+            list.setBackgroundPicture(Machine.Program("Tom & Jerry", "#1", "C4Flash", "E4", "c4tom", "FLASH", Today));
+            Assert.Contains("GetSeries.php?seriesname=Tom%20%26%20Jerry\t", Machine.Requests);
         }
     }
 }

@@ -81,6 +81,9 @@ namespace TunerFreeMCE.Tests
         {
             Environment.CurrentDirectory = Machine.Installed;
             Assert.Equal(42, DynamicCode.executeDynamicCode("return (int)Parameters[0] * 6;", 7));
+            int loaded = AppDomain.CurrentDomain.GetAssemblies().Length;
+            Assert.Equal(48, DynamicCode.executeDynamicCode("return (int)Parameters[0] * 6;", 8));
+            Assert.Equal(loaded, AppDomain.CurrentDomain.GetAssemblies().Length);
             string errors = (string)DynamicCode.executeDynamicCode("return undefinedName;");
             Assert.StartsWith("1 Errors:\r\nLine: ", errors);
             Assert.Contains("undefinedName", errors);
@@ -128,6 +131,7 @@ namespace TunerFreeMCE.Tests
             thumbnail.SetProgram(programme, "", prefs);
             Assert.False(thumbnail.downloadExists);
 
+            thumbnail.DownloadFailed = true; // an earlier try that failed
             thumbnail.downloadProgram();
             for (int i = 0; i < 100 && !thumbnail.DownloadCompleted; i++)
                 Thread.Sleep(100);

@@ -98,6 +98,7 @@ namespace TunerFreeMCE.Tests
             Assert.Equal(new[] { "EastEnders" }, Show("D:1"));
             Assert.Equal(new[] { "House", "The Office" }, Show("D:2"));
             Assert.Equal(new[] { "Top Gear" }, Show("D:3"));
+            Assert.EndsWith(", 20:00", ((ThumbnailData)list[0]).ProgramDate);
             Assert.Equal(new[] { "Foyle Breakfast" }, Show("D:6"));
             Assert.Equal(new[] { "Coronation Street", "The Archers" }, Show("D:2weeks"));
             Assert.Equal(new[] { "Come Dine With Me" }, Show("D:1month"));
@@ -170,6 +171,22 @@ namespace TunerFreeMCE.Tests
             Assert.True(favourites.wasWatched("EastEnders", "b00eastend1"));
             favourites.addWatched("Top Gear", "b00topgear1");
             Assert.True(new Favorites(Machine.Settings()).wasWatched("EastEnders", "b00eastend1"));
+        }
+
+        [Fact]
+        public void UnreadableHistoryAndPluginListsAreKeptAsideBeforeTheyAreWrittenOver()
+        {
+            string history = Path.Combine(Machine.DataFolder, "MelriLio", "TunerFreeMCE", "watchedPrograms.dat");
+            string plugins = Path.Combine(Machine.DataFolder, "MillieSoft", "TunerFreeMCE", "availablePlugins.dat");
+            Directory.CreateDirectory(Path.GetDirectoryName(plugins));
+            File.WriteAllText(history, "<ArrayOfWatchedProgram><WatchedProgram>");
+            File.WriteAllText(plugins, "<ArrayOfAvailablePlugin><AvailablePlugin>");
+
+            new Favorites(Machine.Settings()).addWatched("Top Gear", "b00topgear1");
+            new AvailablePlugins().downloadLatestPlugins(Machine.Settings());
+            Assert.Equal("<ArrayOfWatchedProgram><WatchedProgram>", File.ReadAllText(history + ".bad"));
+            Assert.Equal("<ArrayOfAvailablePlugin><AvailablePlugin>", File.ReadAllText(plugins + ".bad"));
+            Assert.True(new Favorites(Machine.Settings()).wasWatched("Top Gear", "b00topgear1"));
         }
 
         [Fact]

@@ -6,12 +6,17 @@ using System;
 namespace TunerFreeMCE
 {
     /// <summary>
-    /// Compiles a C# snippet into a new assembly on each call and invokes it by reflection. Every
+    /// Compiles a C# snippet into an assembly once and invokes it by reflection. Every
     /// outcome, including errors, comes back as an object, so an error string cannot be told apart
     /// from a string result.
     /// </summary>
     public static class DynamicCode
     {
+        /// <summary>
+        /// The assembly of each snippet already compiled, by its wrapped source.
+        /// </summary>
+        private static readonly System.Collections.Generic.Dictionary<string, System.Reflection.Assembly> compiledSnippets = new System.Collections.Generic.Dictionary<string, System.Reflection.Assembly>();
+
         /// <summary>
         /// Must be passed all the parameters you expect your dynamicCode to need.  There is no limit on the
         /// number of parmaters you can pass
@@ -45,25 +50,30 @@ namespace TunerFreeMCE
                 "public class MyClass {\r\n\r\n" +
                 "public object DynamicCode(params object[] Parameters) {\r\n\r\n" +
                 dynamicCode + "}   }    }";
-            // The assembly is written to a file, not held in memory. Each call loads another
-            // assembly, which stays loaded for the life of the AppDomain.
+            // The assembly is written to a file, not held in memory. It stays loaded for the life
+            // of the AppDomain, so each snippet is compiled once and its assembly used again.
             Params.GenerateInMemory = false;
-            System.CodeDom.Compiler.CompilerResults Results = Compiler.CompileAssemblyFromSource(Params, myCode);
-            if (Results.Errors.HasErrors) 
+            System.Reflection.Assembly Asm;
+            if (!compiledSnippets.TryGetValue(myCode, out Asm))
             {
-                //return the errors
-                ErrMessage = "";
-                int myInt = Results.Errors.Count;
-                ErrMessage = myInt.ToString() + " Errors:";
-		        for (int x=0; x<Results.Errors.Count; x++)
-		        {
-	    	        ErrMessage = ErrMessage +  "\r\nLine: " + Results.Errors[x].Line.ToString() + " - " + Results.Errors[x].ErrorText;
-		        }
-                // The whole wrapped source is appended so error line numbers can be matched to it.
-                ErrMessage = ErrMessage + "\r\n\r\n" + myCode;
-                return ErrMessage;
+                System.CodeDom.Compiler.CompilerResults Results = Compiler.CompileAssemblyFromSource(Params, myCode);
+                if (Results.Errors.HasErrors) 
+                {
+                    //return the errors
+                    ErrMessage = "";
+                    int myInt = Results.Errors.Count;
+                    ErrMessage = myInt.ToString() + " Errors:";
+		            for (int x=0; x<Results.Errors.Count; x++)
+		            {
+	    	            ErrMessage = ErrMessage +  "\r\nLine: " + Results.Errors[x].Line.ToString() + " - " + Results.Errors[x].ErrorText;
+		            }
+                    // The whole wrapped source is appended so error line numbers can be matched to it.
+                    ErrMessage = ErrMessage + "\r\n\r\n" + myCode;
+                    return ErrMessage;
+                }
+                Asm = Results.CompiledAssembly;
+                compiledSnippets[myCode] = Asm;
             }
-            System.Reflection.Assembly Asm = Results.CompiledAssembly;
             object class1 = Asm.CreateInstance("MyNamespace.MyClass");
             if (class1 == null)
             {

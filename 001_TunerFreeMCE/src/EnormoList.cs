@@ -45,7 +45,7 @@ namespace TunerFreeMCE
         /// Injects mouse input for clickMouse and clickDoubleMouse.
         /// </summary>
         [DllImport("user32.dll", CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
-        public static extern void mouse_event(long dwFlags, long dx, long dy, long cButtons, long dwExtraInfo);
+        public static extern void mouse_event(int dwFlags, int dx, int dy, int cButtons, int dwExtraInfo);
         /// <summary>
         /// Down and up flags are combined in a single mouse_event call to press and release the
         /// button.
@@ -113,6 +113,10 @@ namespace TunerFreeMCE
         /// Item indexes whose slow data is still being fetched.
         /// </summary>
         private Dictionary<int, Object> _pendingProgramAcquires = new Dictionary<int, Object>();
+        /// <summary>
+        /// The listing that setData shows again once a rebuild it started has finished.
+        /// </summary>
+        private object[] _reloadAfterUpdate;
 
         private static iPlayerTranslator p1;
         private static C4Translator c4;
@@ -502,10 +506,9 @@ namespace TunerFreeMCE
         {
             try
             {
-                // remindDate keeps the time of day, while the check compares today's date at
-                // midnight. A reminder set on Monday at 15:00 gives Tuesday 15:00, and Tuesday
-                // 00:00 is earlier than that, so the next prompt comes on Wednesday.
-                prefs.remindDate = DateTime.Now.AddDays(1);
+                // remindDate is tomorrow at midnight, as the check compares today's date at
+                // midnight: a reminder set on Monday at 15:00 prompts again on Tuesday.
+                prefs.remindDate = DateTime.Now.Date.AddDays(1);
                 prefs.savePreferences();
             }
             catch (Exception ex)
@@ -802,8 +805,9 @@ namespace TunerFreeMCE
                     {
                         // When the cached list fails to load, the rebuild only starts here and
                         // runs in the background. This pass still filters whatever LoadFromFile
-                        // left, and updateProgramsEnd only hides the spinner, so the list is not
-                        // rebuilt when the builder exits.
+                        // left, and updateProgramsEnd shows this listing again when the builder
+                        // exits.
+                        _reloadAfterUpdate = new object[] { codeObj, type };
                         updatePrograms();
                     }
 
@@ -1791,7 +1795,7 @@ namespace TunerFreeMCE
                 {
                     _backgroundURL = program.ProgramImage;
 
-                    string searchResults = prefs.getWebPage("http://www.thetvdb.com/api/GetSeries.php?seriesname=" + program.ProgramName);
+                    string searchResults = prefs.getWebPage("http://www.thetvdb.com/api/GetSeries.php?seriesname=" + Uri.EscapeDataString(program.ProgramName));
 
                     string searchFor = "<seriesid>";
                     // A tag found at index 0 counts as not found; only matches after the first
@@ -2549,10 +2553,10 @@ namespace TunerFreeMCE
             cacheListCreator.RedirectStandardOutput = false;
             cacheListCreator.WindowStyle = ProcessWindowStyle.Minimized;
 
-            System.Diagnostics.Process cacheListCreatorProcess = System.Diagnostics.Process.Start(cacheListCreator);
             // WaitForExit blocks this worker thread until the cache builder exits. The extra
             // second passes before updateProgramsEnd hides the spinner on the application thread.
-            cacheListCreatorProcess.WaitForExit();
+            using (System.Diagnostics.Process cacheListCreatorProcess = System.Diagnostics.Process.Start(cacheListCreator))
+                cacheListCreatorProcess.WaitForExit();
 
             System.Threading.Thread.Sleep(1000);
         }
@@ -2560,6 +2564,12 @@ namespace TunerFreeMCE
         private void updateProgramsEnd(Object o1)
         {
             ShowDownloadSpinner = false;
+            if (_reloadAfterUpdate != null)
+            {
+                object[] reload = _reloadAfterUpdate;
+                _reloadAfterUpdate = null;
+                setData(reload[0], (string)reload[1]);
+            }
         }
         public ChannelList TheChannelList
         {
@@ -2655,9 +2665,11 @@ namespace TunerFreeMCE
                 // Marshal the result
                 SlowDataResult result = (SlowDataResult)args;
 
-                // Acquire the item from myPrograms.
-                TVProgram program = EnormoList.myPrograms.ToArray()[result.Index];
-                result.program = program;
+                // Acquire the item from myPrograms, which may have been replaced by a shorter
+                // list since the index was asked for.
+                TVProgram[] programs = EnormoList.myPrograms.ToArray();
+                if (result.Index < programs.Length)
+                    result.program = programs[result.Index];
             }
             finally
             {
@@ -2678,10 +2690,10 @@ namespace TunerFreeMCE
 
             if (result.Index < Count)
             {
-                if (IsDisposed || !IsItemAvailable(result.Index))
+                if (IsDisposed || !IsItemAvailable(result.Index) || result.program == null)
                 {
-                    // The item is no longer available, so just drop
-                    // this one.
+                    // The item is no longer available, or its list was replaced before it could
+                    // be read, so just drop this one.
                     return;
                 }
 

@@ -102,7 +102,7 @@ namespace TunerFreeMCE
                     }
                     else
                     {
-                        return _program.ProgramDate.ToString("ddd, dd/MM yyyy, hh:mm");
+                        return _program.ProgramDate.ToString("ddd, dd/MM yyyy, HH:mm");
                     }  
                 }
                 else
@@ -114,9 +114,9 @@ namespace TunerFreeMCE
                     else
                     {
                         // Example: 5 March at 14:30 in the current year gives the short day name,
-                        // then "05/03, 02:30". hh is the 12-hour clock and no AM/PM is shown. Day
-                        // names follow the current culture.
-                        return _program.ProgramDate.ToString("ddd, dd/MM, hh:mm");
+                        // then "05/03, 14:30", on the 24-hour clock. Day names follow the current
+                        // culture.
+                        return _program.ProgramDate.ToString("ddd, dd/MM, HH:mm");
                     }  
                 }
                  
@@ -272,17 +272,19 @@ namespace TunerFreeMCE
 
             FileInfo theFileInfo = new FileInfo(d1.downloadingFile);
             // A cancel is not a failure: the partial file is deleted and downloadStarted is reset
-            // to DateTime.MinValue. Length is read only on the non-cancelled paths.
+            // to DateTime.MinValue. A transfer that ended in an error is a failure, whatever its
+            // size. Length is read only on the paths without either.
             if (e.Cancelled)
             {
                 DownloadFailed = false;
                 File.Delete(d1.downloadingFile);
                 d1.downloadStarted = DateTime.MinValue;
             }
-            else if (theFileInfo.Length > 1000)
+            else if (e.Error == null && theFileInfo.Length > 1000)
             {
                 // Files over 1000 bytes count as a real download and are registered with d1. A
                 // file of 1000 bytes or less is treated as a failure and deleted.
+                DownloadFailed = false;
                 d1.addDownloaded(d1.downloadingFile,d1.downloadingFileId);
                 FirePropertyChanged("downloadExists");
             }

@@ -19,7 +19,7 @@ int ShowWindow(void *window, int command)
     return 0;
 }
 
-void mouse_event(long flags, long dx, long dy, long buttons, long extra)
+void mouse_event(int flags, int dx, int dy, int buttons, int extra)
 {
     Display *display = XOpenDisplay(0);
     if (display == 0)

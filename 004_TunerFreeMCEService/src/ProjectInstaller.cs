@@ -36,8 +36,8 @@ namespace TunerFreeMCEService
 		/// </summary>
 		protected override void OnCommitted(IDictionary savedState)
 		{
-			ServiceController sc = new ServiceController("TunerFreeMCEService");
-			sc.Start();
+			using (ServiceController sc = new ServiceController("TunerFreeMCEService"))
+				sc.Start();
 		}
 	}
 }

@@ -12,6 +12,10 @@ namespace TunerFreeMCEService
 	{
         private System.Timers.Timer t1 = new System.Timers.Timer();
         private Preferences prefs = new Preferences();
+        /// <summary>
+        /// Held by the run in progress, so a tick that comes during it is skipped.
+        /// </summary>
+        private readonly object running = new object();
 		public TunerFreeMCEService()
 		{
 			this.ServiceName = "TunerFreeMCEService";
@@ -43,8 +47,8 @@ namespace TunerFreeMCEService
                 t1.Interval = 3600000; //1 hr
             }
             t1.AutoReset = true;
-            // Timers.Timer raises Elapsed on a thread-pool thread, so a slow run can overlap the
-            // next tick when the interval is shorter than the work.
+            // Timers.Timer raises Elapsed on a thread-pool thread, so a tick can come while a slow
+            // run is still going; OnTick skips it.
             t1.Elapsed += new System.Timers.ElapsedEventHandler(OnTick);
             t1.Enabled = true;
 		}
@@ -60,6 +64,8 @@ namespace TunerFreeMCEService
         // Time to do something
         private void OnTick(object source, System.Timers.ElapsedEventArgs e)
         {
+            if (!System.Threading.Monitor.TryEnter(running))
+                return;
             try
             {
                 // Preferences are reloaded before every run so edits made while the service is
@@ -278,6 +284,10 @@ namespace TunerFreeMCEService
                 // thread never throws and the next tick still fires.
                 LogToFile(exm.ToString());
             }
+            finally
+            {
+                System.Threading.Monitor.Exit(running);
+            }
         }
 
         /// <summary>
@@ -291,12 +301,14 @@ namespace TunerFreeMCEService
             {
                 // OpenOrCreate with no truncation keeps earlier contents; the seek to the end
                 // makes each line an append.
-                System.IO.FileStream file = new System.IO.FileStream(prefs.logFile, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write);
-                System.IO.StreamWriter logFile = new System.IO.StreamWriter(file);
-                logFile.BaseStream.Seek(0, System.IO.SeekOrigin.End);
-                logFile.WriteLine(contents);
-                logFile.Flush();
-                logFile.Close();
+                using (System.IO.FileStream file = new System.IO.FileStream(prefs.logFile, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write))
+                using (System.IO.StreamWriter logFile = new System.IO.StreamWriter(file))
+                {
+                    logFile.BaseStream.Seek(0, System.IO.SeekOrigin.End);
+                    logFile.WriteLine(contents);
+                    logFile.Flush();
+                    logFile.Close();
+                }
             }
         }
 	}

@@ -116,7 +116,7 @@ namespace TunerFreeMCE
         private Microsoft.MediaCenter.UI.Image _iconImage;
         private Microsoft.MediaCenter.UI.Image _backgroundImage;
 
-        public ChannelListData(TunerFreeMCECore.BaseChannelListItem baseItem, IModelItem owner) : base((IModelItemOwner)owner)
+        public ChannelListData(TunerFreeMCECore.BaseChannelListItem baseItem, IModelItem owner) : base(owner)
         {
             _baseItem = baseItem;
         }

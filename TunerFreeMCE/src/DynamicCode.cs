@@ -61,8 +61,7 @@ namespace TunerFreeMCE
                 {
                     //return the errors
                     ErrMessage = "";
-                    int myInt = Results.Errors.Count;
-                    ErrMessage = myInt.ToString() + " Errors:";
+                    ErrMessage = Results.Errors.Count.ToString() + " Errors:";
 		            for (int x=0; x<Results.Errors.Count; x++)
 		            {
 	    	            ErrMessage = ErrMessage +  "\r\nLine: " + Results.Errors[x].Line.ToString() + " - " + Results.Errors[x].ErrorText;
@@ -74,16 +73,15 @@ namespace TunerFreeMCE
                 Asm = Results.CompiledAssembly;
                 compiledSnippets[myCode] = Asm;
             }
-            object class1 = Asm.CreateInstance("MyNamespace.MyClass");
-            if (class1 == null)
+            object instance = Asm.CreateInstance("MyNamespace.MyClass");
+            if (instance == null)
             {
                 ErrMessage = "Couldn't load class.";
                 return ErrMessage;
             }
             try
             {
-                object myReturn = class1.GetType().InvokeMember("DynamicCode", System.Reflection.BindingFlags.InvokeMethod, null, class1, Parameters);
-                return myReturn;
+                return instance.GetType().InvokeMember("DynamicCode", System.Reflection.BindingFlags.InvokeMethod, null, instance, Parameters);
             } 
             catch (Exception ex)
             {

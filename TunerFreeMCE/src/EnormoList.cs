@@ -118,7 +118,7 @@ namespace TunerFreeMCE
         /// </summary>
         private object[] _reloadAfterUpdate;
 
-        private static iPlayerTranslator p1;
+        private static iPlayerTranslator bbc;
         private static C4Translator c4;
         private static ITVTranslator itv;
         private static FiveTranslator Five;
@@ -179,7 +179,7 @@ namespace TunerFreeMCE
         {
             try
             {
-                p1 = new iPlayerTranslator(prefs);
+                bbc = new iPlayerTranslator(prefs);
                 itv = new ITVTranslator(prefs);
                 c4 = new C4Translator(prefs);
                 Five = new FiveTranslator(prefs);

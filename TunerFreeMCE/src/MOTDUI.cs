@@ -13,7 +13,7 @@ namespace TunerFreeMCE
     /// </summary>
     public class MOTDUI : ModelItem
     {
-        private PreferencesUI _prefs;
+        private PreferencesUI _prefsUI;
         private string _pluginText;
         private string _motdMessage;
         private string _motdTitle;
@@ -26,17 +26,17 @@ namespace TunerFreeMCE
         /// <summary>
         /// constructor to create UI model item
         /// </summary>
-        /// <param name="prefs">reference to our PreferencesUI backing class</param>
-        public MOTDUI(PreferencesUI prefs)
+        /// <param name="prefsUI">reference to our PreferencesUI backing class</param>
+        public MOTDUI(PreferencesUI prefsUI)
         {
-            _prefs = prefs;
+            _prefsUI = prefsUI;
             _motdList = new MOTDList();
             _motdList.loadMOTDList();
-            _motd = _motdList.getFirstMessage(prefs._prefs);
+            _motd = _motdList.getFirstMessage(prefsUI._prefs);
             this.ShowMOTD = true;
             // String.Replace substitutes every "#PROGRAM_NAME" in the message. The title below is
             // shown as stored, without substitution.
-            this.MOTDMessage = _motd.messageText.Replace("#PROGRAM_NAME", _prefs._prefs.ProgramName);
+            this.MOTDMessage = _motd.messageText.Replace("#PROGRAM_NAME", _prefsUI._prefs.ProgramName);
             this.MOTDTitle = _motd.messageTitle;
             this.MOTDImage = new Image(_motd.imageURL);
         }
@@ -50,7 +50,7 @@ namespace TunerFreeMCE
             // by the constructor stay as they were.
             this.ShowPlugins = true;
             this.ShowMOTD = false;
-            this.MOTDMessage = Prompts.PluginsInfo.Replace("#PROGRAM_NAME", _prefs._prefs.ProgramName);
+            this.MOTDMessage = Prompts.PluginsInfo.Replace("#PROGRAM_NAME", _prefsUI._prefs.ProgramName);
         }
 
         /// <summary>
@@ -61,7 +61,7 @@ namespace TunerFreeMCE
             // Each of the three assignments below raises its own change notification, so bound
             // markup refreshes message, title and image one at a time.
             _motd = _motdList.getNextMessage();
-            this.MOTDMessage = _motd.messageText.Replace("#PROGRAM_NAME", _prefs._prefs.ProgramName);
+            this.MOTDMessage = _motd.messageText.Replace("#PROGRAM_NAME", _prefsUI._prefs.ProgramName);
             this.MOTDTitle = _motd.messageTitle;
             this.MOTDImage = new Image(_motd.imageURL);
         }
@@ -122,7 +122,7 @@ namespace TunerFreeMCE
         {
             // This is computed on each read and never announced through FirePropertyChanged. A
             // bound view picks up a new program name only when it reads the property again.
-            get { return Prompts.MOTDPageTitle.Replace("#PROGRAM_NAME", _prefs._prefs.ProgramName); }
+            get { return Prompts.MOTDPageTitle.Replace("#PROGRAM_NAME", _prefsUI._prefs.ProgramName); }
         }
 
         //model item override

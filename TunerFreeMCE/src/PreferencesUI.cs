@@ -46,7 +46,7 @@ namespace TunerFreeMCE
 		private string _twitDialog;
 		private EditableText _twitterPin;
 
-		private OAuthTwitter ot;
+		private OAuthTwitter twitterOAuth;
 
 		private Image _twitLogo;
 
@@ -372,8 +372,8 @@ namespace TunerFreeMCE
 
 		public void launchTwitterURL()
 			{
-			ot = new OAuthTwitter();
-			String requestURL = ot.AuthorizationLinkGet();
+			twitterOAuth = new OAuthTwitter();
+			String requestURL = twitterOAuth.AuthorizationLinkGet();
 			try { Process.Start(requestURL); } catch (System.ComponentModel.Win32Exception) { Process.Start("xdg-open", requestURL); } // Mono opens no URL itself
 			String twitDialog = "A browser window has been opened. Switch to that to authorize access to twitter, then return here to complete the process.";
 			AddInHost.Current.MediaCenterEnvironment.Dialog(twitDialog, "Authorize Twitter", DialogButtons.Ok, 15, true);
@@ -383,9 +383,9 @@ namespace TunerFreeMCE
 
 		public void getTwitterAuth()
 			{
-			ot.AccessTokenGet(ot.authToken, TwitterPin.Value);
-			_prefs.twitterToken = ot.Token;
-			_prefs.twitterTokenSecret = ot.TokenSecret;
+			twitterOAuth.AccessTokenGet(twitterOAuth.authToken, TwitterPin.Value);
+			_prefs.twitterToken = twitterOAuth.Token;
+			_prefs.twitterTokenSecret = twitterOAuth.TokenSecret;
 			savePreferences();
 			TwitButton2Visibility = false;
 			TwitButton3Visibility = true;

@@ -20,7 +20,7 @@ namespace TunerFreeMCE
         private bool _downloadInProgress;
         private Favorites _theFavorites;
         private Preferences _prefs;
-        private BBCDownloads d1;
+        private BBCDownloads downloads;
         private TVProgram _program = new TVProgram();
         private Image _picture;
         private Image _channelPicture;
@@ -42,7 +42,7 @@ namespace TunerFreeMCE
             _imageRequired = imageRequired;
             _theFavorites = theFavorites;
             _prefs = prefs;
-            d1 = new BBCDownloads(_prefs, false);
+            downloads = new BBCDownloads(_prefs, false);
         }
 
         /// <summary>
@@ -214,7 +214,7 @@ namespace TunerFreeMCE
                 // playDownload.
                 if (_program.ProgramProvider != "BBC")
                     return false;
-                downloadedFileLink = d1.downloadExists();
+                downloadedFileLink = downloads.downloadExists();
                 return (downloadedFileLink != "");
             }
         }
@@ -226,7 +226,7 @@ namespace TunerFreeMCE
         {
             System.ComponentModel.AsyncCompletedEventHandler theCompleteHandler = new System.ComponentModel.AsyncCompletedEventHandler(this.Completed);
             System.Net.DownloadProgressChangedEventHandler theProgressHandler = new System.Net.DownloadProgressChangedEventHandler(this.ProgressChanged);
-            d1.downloadVideo(_program.ProgramId,theCompleteHandler,theProgressHandler);
+            downloads.downloadVideo(_program.ProgramId,theCompleteHandler,theProgressHandler);
             DownloadInProgress = true;
         }
 
@@ -240,14 +240,14 @@ namespace TunerFreeMCE
         /// </summary>
         private void ProgressChanged(object sender, System.Net.DownloadProgressChangedEventArgs e)
         {
-            // Stall check: if d1.downloadStarted is more than a minute ago and progress is still
-            // 0%, the download is reported as completed and failed. Example: started 10:00:00, an
-            // event at 10:01:05 at 0% trips it. It only runs when a progress event arrives, and
-            // this code does not cancel d1's transfer.
+            // Stall check: if downloads.downloadStarted is more than a minute ago and progress is
+            // still 0%, the download is reported as completed and failed. Example: started 10:00:00,
+            // an event at 10:01:05 at 0% trips it. It only runs when a progress event arrives, and
+            // this code does not cancel the transfer.
             downloadPercentComplete = e.ProgressPercentage;
 
             // here we check if a minute has passed
-            if (d1.downloadStarted.AddMinutes(1).CompareTo(System.DateTime.Now) < 0 && downloadPercentComplete == 0)
+            if (downloads.downloadStarted.AddMinutes(1).CompareTo(System.DateTime.Now) < 0 && downloadPercentComplete == 0)
             {
                 // something has gone wrong..
                 // let the user know download has failed
@@ -270,28 +270,28 @@ namespace TunerFreeMCE
             // only at the end, after the outcome flags are set.
             DownloadCompleted = true;
 
-            FileInfo theFileInfo = new FileInfo(d1.downloadingFile);
+            FileInfo theFileInfo = new FileInfo(downloads.downloadingFile);
             // A cancel is not a failure: the partial file is deleted and downloadStarted is reset
             // to DateTime.MinValue. A transfer that ended in an error is a failure, whatever its
             // size. Length is read only on the paths without either.
             if (e.Cancelled)
             {
                 DownloadFailed = false;
-                File.Delete(d1.downloadingFile);
-                d1.downloadStarted = DateTime.MinValue;
+                File.Delete(downloads.downloadingFile);
+                downloads.downloadStarted = DateTime.MinValue;
             }
             else if (e.Error == null && theFileInfo.Length > 1000)
             {
-                // Files over 1000 bytes count as a real download and are registered with d1. A
-                // file of 1000 bytes or less is treated as a failure and deleted.
+                // Files over 1000 bytes count as a real download and are registered with downloads.
+                // A file of 1000 bytes or less is treated as a failure and deleted.
                 DownloadFailed = false;
-                d1.addDownloaded(d1.downloadingFile,d1.downloadingFileId);
+                downloads.addDownloaded(downloads.downloadingFile,downloads.downloadingFileId);
                 FirePropertyChanged("downloadExists");
             }
             else
             {
                 DownloadFailed = true;
-                File.Delete(d1.downloadingFile);
+                File.Delete(downloads.downloadingFile);
             }
             DownloadInProgress = false;
         }
@@ -350,7 +350,7 @@ namespace TunerFreeMCE
         {
             // Only the in-progress flag is cleared here. DownloadCompleted and DownloadFailed keep
             // their current values.
-            d1.cancelDownload();
+            downloads.cancelDownload();
             DownloadInProgress = false;
         }
 
@@ -403,7 +403,7 @@ namespace TunerFreeMCE
             this._program = program;
             if (_program.ProgramProvider.Equals("BBC"))
             {
-                d1.setProgramId(_program.ProgramId);
+                downloads.setProgramId(_program.ProgramId);
             }
 
             if (_channelPicture == null)
@@ -460,10 +460,10 @@ namespace TunerFreeMCE
 
         public void getFinalProgramDetails()
         {
-            // This overload passes d1 to getPlayLink, while play and addToPlaylist use the one
+            // This overload passes downloads to getPlayLink, while play and addToPlaylist use the one
             // without it. Assigning _program.ProgramType replaces the cached type, and an empty
             // value makes the getter derive it again.
-            this.ProgramLink = _program.getPlayLink(d1,_prefs);
+            this.ProgramLink = _program.getPlayLink(downloads,_prefs);
             this.ProgramType = _program.ProgramType; //Gets it loaded, so it doesn't have to load the first time user clicks Play button
         }
 

@@ -62,7 +62,7 @@ namespace TunerFreeMCECacheBuilder
                 bool pauseAtEnd = true;
                 bool debug = false;
                 bool updateProgramList = true;
-                string ukdirectory = "";
+                string directory = "";
 
                 if (args.Length > 0)
                 {
@@ -91,10 +91,10 @@ namespace TunerFreeMCECacheBuilder
                             char[] delimiters = new char[] { '\"' };
                             // Strips surrounding double quotes, so a quoted path or flag such as
                             // "1" is compared without them.
-                            ukdirectory = args[count + 1].TrimStart(delimiters).TrimEnd(delimiters);
+                            directory = args[count + 1].TrimStart(delimiters).TrimEnd(delimiters);
                             // A value starting with "1" turns every UK source off; any other value
                             // turns them all on. bbc_type is forced to "WMV" either way.
-                            if (ukdirectory.StartsWith("1"))
+                            if (directory.StartsWith("1"))
                             {
                                 prefs.getBBC = "0";
                                 prefs.bbc_type = "WMV";
@@ -123,8 +123,8 @@ namespace TunerFreeMCECacheBuilder
                             // exits without building.
                             prefs.loadPreferences("");
                             char[] delimiters = new char[] { '\"' };
-                            ukdirectory = args[count + 1].TrimStart(delimiters).TrimEnd(delimiters);
-                            if (ukdirectory.StartsWith("1"))
+                            directory = args[count + 1].TrimStart(delimiters).TrimEnd(delimiters);
+                            if (directory.StartsWith("1"))
                             {
                                 prefs.getHulu = "0";
                             }
@@ -140,7 +140,7 @@ namespace TunerFreeMCECacheBuilder
                             // Only stores the path. Preferences are loaded from it after the loop,
                             // so this switch can appear anywhere in the argument list.
                             char[] delimiters = new char[] { '\"' };
-                            ukdirectory = args[count + 1].TrimStart(delimiters).TrimEnd(delimiters);
+                            directory = args[count + 1].TrimStart(delimiters).TrimEnd(delimiters);
                         }
                         else if (argument == "-service")
                         {
@@ -171,7 +171,7 @@ namespace TunerFreeMCECacheBuilder
 
                 // Loaded only after all switches are parsed, so that -directory takes effect. An
                 // empty string means the default location.
-                prefs.loadPreferences(ukdirectory);
+                prefs.loadPreferences(directory);
 
                 if (normalMode)
                 {
@@ -706,7 +706,7 @@ namespace TunerFreeMCECacheBuilder
 
                 // Only interactive runs wait for a key. Hidden, service and -nopause runs pause
                 // for 5 seconds and then exit.
-                if (normalMode && pauseAtEnd != false)
+                if (normalMode && pauseAtEnd)
                 {
                     System.Console.WriteLine(" ");
                     System.Console.WriteLine("Press any key");
@@ -785,12 +785,11 @@ namespace TunerFreeMCECacheBuilder
         {
             Assembly assemblyInfo = Assembly.GetExecutingAssembly();
             AssemblyName name = assemblyInfo.GetName();
-            String numberString = String.Format(
+            return String.Format(
                      "{0} {1}.{2:0}.{3:0}", name.Name,
                      name.Version.Major.ToString(),
                      name.Version.Minor.ToString(),
                      name.Version.Build.ToString());
-            return numberString;
         }
     }
 }

@@ -30,8 +30,7 @@ namespace TunerFreeMCECore
                     using (Stream availablePluginListStream = File.Open(availablePluginsFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         XmlSerializer listSerializer = new XmlSerializer(typeof(List<AvailablePlugin>));
-                        object list = listSerializer.Deserialize(availablePluginListStream);
-                        availablePluginChannels = (List<AvailablePlugin>)list;
+                        availablePluginChannels = (List<AvailablePlugin>)listSerializer.Deserialize(availablePluginListStream);
                         availablePluginListStream.Close();
                     }
                 }

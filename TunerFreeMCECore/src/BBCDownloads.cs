@@ -75,8 +75,7 @@ namespace TunerFreeMCECore
           using (Stream stream = File.Open(downloadedFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
           {
             XmlSerializer serializer = new XmlSerializer(typeof(List<DownloadedProgram>));
-            object obj = serializer.Deserialize(stream);
-            downloadedPrograms = (List<DownloadedProgram>)obj;
+            downloadedPrograms = (List<DownloadedProgram>)serializer.Deserialize(stream);
             stream.Close();
           }
 

@@ -75,8 +75,8 @@ namespace TunerFreeMCECore
 
             // Stale C4Flash entries are pruned only when the fresh scrape is above 30% of the old
             // count. For example, with 200 old entries (startPrograms 201) the scrape needs at
-            // least 61 to pass (61*100/201 = 30 fails, 62 gives 30... integer maths needs
-            // 63*100/201=31). A failed or partial scrape therefore leaves the old list in place.
+            // least 63 to pass: integer maths gives 62*100/201 = 30, which fails, and
+            // 63*100/201 = 31. A failed or partial scrape therefore leaves the old list in place.
             if (thePrograms.Count*100/startPrograms>30) //circuit breaker if seriously reducing the numbers
             removed = listIn.thePrograms.RemoveAll(p1 => p1.ProgramProvider == "C4Flash" && thePrograms.Exists(pInner => pInner.ProgramId==p1.ProgramId)==false);
 
@@ -134,11 +134,11 @@ namespace TunerFreeMCECore
                 string filterValue = dateCounter.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture);
                 if (multiThread == "0")
                 {
-                    parsePage(new SomeState(filterValue, 1, false));
+                    parsePage(new PageState(filterValue, 1, false));
                 }
                 else
                 {
-                    ThreadPool.QueueUserWorkItem(new WaitCallback(parsePage), new SomeState(filterValue, 1, false));
+                    ThreadPool.QueueUserWorkItem(new WaitCallback(parsePage), new PageState(filterValue, 1, false));
                 }
                 dateCounter = dateCounter.AddDays(-1);
                 threads++;
@@ -157,7 +157,7 @@ namespace TunerFreeMCECore
         public void parsePage(object state)
         {
 
-            SomeState props = (SomeState)state;
+            PageState props = (PageState)state;
             string filterValue = props._link;
             try
             {
@@ -277,12 +277,12 @@ namespace TunerFreeMCECore
     /// Work item for ThreadPool callbacks. _order is used by ITVTranslator as the index into
     /// threadsFinished, and C4 passes a fixed 1.
     /// </summary>
-    public class SomeState
+    public class PageState
     {
         public string _link;
         public int _order;
         public bool _lastObject;
-        public SomeState(string link, int order, bool lastObject) {
+        public PageState(string link, int order, bool lastObject) {
             _link = link;
             _order = order;
             _lastObject = lastObject;

@@ -64,12 +64,11 @@ namespace TunerFreeMCECore
                 {
                     // FileShare.ReadWrite lets other processes keep these shared files open while
                     // this one reads them.
-                    using (System.IO.Stream programTime = File.Open(watchedFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    using (System.IO.Stream stream = File.Open(watchedFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         XmlSerializer s = new XmlSerializer(typeof(List<WatchedProgram>));
-                        object obj = s.Deserialize(programTime);
-                        watchedPrograms = (List<WatchedProgram>)obj;
-                        programTime.Close();
+                        watchedPrograms = (List<WatchedProgram>)s.Deserialize(stream);
+                        stream.Close();
                     }
 
                     // History older than three months is dropped on load. The file is rewritten
@@ -95,12 +94,12 @@ namespace TunerFreeMCECore
         }
         public void saveWatched()
         {
-            System.IO.Stream programTime;
+            System.IO.Stream stream;
             if (File.Exists(watchedFile))
             {
                 // FileMode.Create truncates an existing file, so the whole list is rewritten on
                 // every save.
-                programTime = File.Open(watchedFile, FileMode.Create, FileAccess.Write, FileShare.Read);
+                stream = File.Open(watchedFile, FileMode.Create, FileAccess.Write, FileShare.Read);
             }
             else
             {
@@ -110,7 +109,7 @@ namespace TunerFreeMCECore
                 if (!System.IO.Directory.Exists(directory)) System.IO.Directory.CreateDirectory(directory);
                 // The first write creates both folder levels. It then gives the local "Users"
                 // group full control, so other accounts on the machine can update the same file.
-                programTime = File.Create(watchedFile);
+                stream = File.Create(watchedFile);
                 try
                 {
                     FileSecurity fSecurity = File.GetAccessControl(watchedFile);
@@ -118,13 +117,13 @@ namespace TunerFreeMCECore
                     System.IO.File.SetAccessControl(watchedFile, fSecurity);
                 }
                 catch (PlatformNotSupportedException) { } // no Users group to grant to here
-                catch (Exception) { programTime.Close(); throw; }
+                catch (Exception) { stream.Close(); throw; }
             }
 
 
             XmlSerializer s = new XmlSerializer(typeof(List<WatchedProgram>));
-            using (programTime)
-                s.Serialize(programTime, watchedPrograms);
+            using (stream)
+                s.Serialize(stream, watchedPrograms);
 
         }
         public void addWatched(String programName, String programId)
@@ -166,12 +165,11 @@ namespace TunerFreeMCECore
             {
                 if (File.Exists(addedFile))
                 {
-                    using (System.IO.Stream programTime = File.Open(addedFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    using (System.IO.Stream stream = File.Open(addedFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         XmlSerializer s = new XmlSerializer(typeof(List<TVProgramLite>));
-                        object obj = s.Deserialize(programTime);
-                        addedFavorites = (List<TVProgramLite>)obj;
-                        programTime.Close();
+                        addedFavorites = (List<TVProgramLite>)s.Deserialize(stream);
+                        stream.Close();
                     }
 
                 
@@ -191,10 +189,10 @@ namespace TunerFreeMCECore
         }
         public void saveAdded()
         {
-            System.IO.Stream programTime;
+            System.IO.Stream stream;
             if (File.Exists(addedFile))
             {
-                programTime = File.Open(addedFile, FileMode.Create, FileAccess.Write, FileShare.Read);
+                stream = File.Open(addedFile, FileMode.Create, FileAccess.Write, FileShare.Read);
             }
             else
             {
@@ -202,7 +200,7 @@ namespace TunerFreeMCECore
                 if (!System.IO.Directory.Exists(directory)) System.IO.Directory.CreateDirectory(directory);
                 directory += "\\TunerFreeMCE";
                 if (!System.IO.Directory.Exists(directory)) System.IO.Directory.CreateDirectory(directory);
-                programTime = File.Create(addedFile);
+                stream = File.Create(addedFile);
                 try
                 {
                     FileSecurity fSecurity = File.GetAccessControl(addedFile);
@@ -210,13 +208,13 @@ namespace TunerFreeMCECore
                     System.IO.File.SetAccessControl(addedFile, fSecurity);
                 }
                 catch (PlatformNotSupportedException) { } // no Users group to grant to here
-                catch (Exception) { programTime.Close(); throw; }
+                catch (Exception) { stream.Close(); throw; }
             }
 
 
             XmlSerializer s = new XmlSerializer(typeof(List<TVProgramLite>));
-            using (programTime)
-                s.Serialize(programTime, addedFavorites);
+            using (stream)
+                s.Serialize(stream, addedFavorites);
 
         }
         public void addAdded(String programName)
@@ -253,12 +251,11 @@ namespace TunerFreeMCECore
             {
                 if (File.Exists(blockedFile))
                 {
-                    using (System.IO.Stream programTime = File.Open(blockedFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    using (System.IO.Stream stream = File.Open(blockedFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         XmlSerializer s = new XmlSerializer(typeof(List<TVProgramLite>));
-                        object obj = s.Deserialize(programTime);
-                        blockedFavorites = (List<TVProgramLite>)obj;
-                        programTime.Close();
+                        blockedFavorites = (List<TVProgramLite>)s.Deserialize(stream);
+                        stream.Close();
                     }
 
 
@@ -278,10 +275,10 @@ namespace TunerFreeMCECore
         }
         public void saveBlocked()
         {
-            System.IO.Stream programTime;
+            System.IO.Stream stream;
             if (File.Exists(blockedFile))
             {
-                programTime = File.Open(blockedFile, FileMode.Create, FileAccess.Write, FileShare.Read);
+                stream = File.Open(blockedFile, FileMode.Create, FileAccess.Write, FileShare.Read);
             }
             else
             {
@@ -289,7 +286,7 @@ namespace TunerFreeMCECore
                 if (!System.IO.Directory.Exists(directory)) System.IO.Directory.CreateDirectory( directory);
                 directory += "\\TunerFreeMCE";
                 if (!System.IO.Directory.Exists(directory)) System.IO.Directory.CreateDirectory(directory);
-                programTime = File.Create(blockedFile);
+                stream = File.Create(blockedFile);
                 try
                 {
                     FileSecurity fSecurity = File.GetAccessControl(blockedFile);
@@ -297,13 +294,13 @@ namespace TunerFreeMCECore
                     System.IO.File.SetAccessControl(blockedFile, fSecurity);
                 }
                 catch (PlatformNotSupportedException) { } // no Users group to grant to here
-                catch (Exception) { programTime.Close(); throw; }
+                catch (Exception) { stream.Close(); throw; }
             }
 
 
             XmlSerializer s = new XmlSerializer(typeof(List<TVProgramLite>));
-            using (programTime)
-                s.Serialize(programTime, blockedFavorites);
+            using (stream)
+                s.Serialize(stream, blockedFavorites);
 
         }
         public void addBlocked(String programName)

@@ -155,18 +155,18 @@ namespace TunerFreeMCECore
 	  	bool isLast = false;
       foreach(string link in theLinks)
       {
-      	// i is incremented here and again in the SomeState constructor, so it moves by two per
+      	// i is incremented here and again where its PageState is made, so it moves by two per
       	// link. The check is made before the second increment.
       	if (i++ == theLinks.Count)
       		isLast = true;
         if (multiThread == "0")
         {
-        	parsePage(new SomeState(link, i++, isLast));
+        	parsePage(new PageState(link, i++, isLast));
         }
         else
         {
 	        System.Threading.ThreadPool.QueueUserWorkItem(parsePage,
-		        new SomeState(link, i++, isLast));
+		        new PageState(link, i++, isLast));
         }
       }
       // Polls once a second. parsePage increments threadsFinished in a finally block, so a failing
@@ -184,8 +184,8 @@ namespace TunerFreeMCECore
     {
     	try
     	{
-	      SomeState someState = (SomeState) state;
-	      string link = someState._link;
+	      PageState pageState = (PageState) state;
+	      string link = pageState._link;
 	      
 	      string result1  = getWebPage("http://demand.five.tv/"+link+"/episodes/previous_episodes");
 	      string startDiv = "<title>";

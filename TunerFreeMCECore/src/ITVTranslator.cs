@@ -98,11 +98,11 @@ namespace TunerFreeMCECore
                 string inStr = "?ViewType=2&Filter=" + filterValue;
                 if (multiThread == "0")
                 {
-                    parsePage(new SomeState(inStr, 1, false));
+                    parsePage(new PageState(inStr, 1, false));
                 }
                 else
                 {
-                    ThreadPool.QueueUserWorkItem(new WaitCallback(parsePage), new SomeState(inStr, 1, false));
+                    ThreadPool.QueueUserWorkItem(new WaitCallback(parsePage), new PageState(inStr, 1, false));
                 }
                 dateCounter = dateCounter.AddDays(-1);
                 pageDays++;
@@ -275,7 +275,7 @@ namespace TunerFreeMCECore
                 {
                     // Nested pool waits can hold pool threads while they sleep. Progress still
                     // depends on the pool adding threads for the page workers.
-                    ThreadPool.QueueUserWorkItem(new WaitCallback(parsePage), new SomeState(link, filterNumber, false));
+                    ThreadPool.QueueUserWorkItem(new WaitCallback(parsePage), new PageState(link, filterNumber, false));
                 }
                 while (threadsFinished[filterNumber] < baseListing.Count)
                 {
@@ -290,7 +290,7 @@ namespace TunerFreeMCECore
         public void parsePage(object state)
         {
 
-            SomeState props=(SomeState)state;
+            PageState props=(PageState)state;
             string modLink = props._link;
             string str = "http://www.itv.com/_app/Dynamic/CatchUpData.ashx" + modLink;
 

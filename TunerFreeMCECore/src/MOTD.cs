@@ -76,8 +76,7 @@ namespace TunerFreeMCECore
                 using (Stream motdListStream = File.Open(motdFile,FileMode.Open,FileAccess.Read,FileShare.ReadWrite))
                 {
                     XmlSerializer listSerializer = new XmlSerializer(typeof(List<MOTD>));
-                    object list = listSerializer.Deserialize(motdListStream);
-                    motdList = (List<MOTD>)list;
+                    motdList = (List<MOTD>)listSerializer.Deserialize(motdListStream);
                     motdListStream.Close();
                 }
             }

@@ -724,14 +724,14 @@ namespace TunerFreeMCECore
         /// </summary>
         public string getTagValue(XmlDocument configNode, string tagName)
         {
-            string prefix = "";
+            string tagValue = "";
 
             if (configNode.GetElementsByTagName(tagName).Count > 0)
             {
-                prefix = configNode.GetElementsByTagName(tagName).Item(0).InnerText.Trim();
+                tagValue = configNode.GetElementsByTagName(tagName).Item(0).InnerText.Trim();
             }
 
-            return prefix;
+            return tagValue;
         }
 
         /// <summary>

@@ -21,7 +21,7 @@ namespace TunerFreeMCECore
         public DateTime oldestC4Prog;
         public DateTime oldestPossibleC4Prog;
         private string theFile;
-        private string theFile2;
+        private string theNamesFile;
         public bool isLoaded;
         public bool programNamesIsLoaded;
         private string _cacheOverride;
@@ -55,7 +55,7 @@ namespace TunerFreeMCECore
 
             // An override moves only the programme list; the names stay in the default location,
             // where the add-in reads them.
-            theFile2 = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\MelriLio\\TunerFreeMCE\\programNames.dat";
+            theNamesFile = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\MelriLio\\TunerFreeMCE\\programNames.dat";
             if (cacheOverride == "")
             {
                 theFile = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\MelriLio\\TunerFreeMCE\\programList.dat";
@@ -93,8 +93,7 @@ namespace TunerFreeMCECore
                     {
                         XmlSerializer xr = new XmlSerializer(typeof(List<TVProgram>));
                         // DTDs and external resolution are switched off for the cache file.
-                        object obj = xr.Deserialize(XmlReader.Create(fs, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }));
-                        thePrograms = (List<TVProgram>)obj;
+                        thePrograms = (List<TVProgram>)xr.Deserialize(XmlReader.Create(fs, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }));
                         fs.Close();
 
                         // The cached BBC ProgramType is overwritten to match the current
@@ -145,7 +144,7 @@ namespace TunerFreeMCECore
                     finally
                     {
                         if (fs != null)
-                            ((IDisposable)fs).Dispose();
+                            fs.Dispose();
                     }
                 }
                 _retVal = true;
@@ -158,7 +157,7 @@ namespace TunerFreeMCECore
                 try
                 {
                     System.IO.File.Delete(theFile);
-                    System.IO.File.Delete(theFile2);
+                    System.IO.File.Delete(theNamesFile);
                 }
                 catch (Exception)
                 { }
@@ -179,13 +178,12 @@ namespace TunerFreeMCECore
             try
             {
                 // When the names file is absent, theProgramNames is left as it was.
-                if (System.IO.File.Exists(theFile2))
+                if (System.IO.File.Exists(theNamesFile))
                 {
-                    using (Stream fs = System.IO.File.Open(theFile2, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    using (Stream fs = System.IO.File.Open(theNamesFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         XmlSerializer xr = new XmlSerializer(typeof(List<TVProgramLite>));
-                        object obj = xr.Deserialize(XmlReader.Create(fs, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }));
-                        theProgramNames = (List<TVProgramLite>)obj;
+                        theProgramNames = (List<TVProgramLite>)xr.Deserialize(XmlReader.Create(fs, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }));
                         fs.Close();
                     }
                 }
@@ -267,19 +265,19 @@ namespace TunerFreeMCECore
                           );
                        
             Stream fs;
-            if (System.IO.File.Exists(theFile2))
+            if (System.IO.File.Exists(theNamesFile))
             {
-                fs = System.IO.File.Open(theFile2, FileMode.Create, FileAccess.Write, FileShare.Read);
+                fs = System.IO.File.Open(theNamesFile, FileMode.Create, FileAccess.Write, FileShare.Read);
             }
             else
             {
-                fs = System.IO.File.Create(theFile2);
+                fs = System.IO.File.Create(theNamesFile);
                 try
                 {
-                    System.Security.AccessControl.FileSecurity fsec = System.IO.File.GetAccessControl(theFile2);
+                    System.Security.AccessControl.FileSecurity fsec = System.IO.File.GetAccessControl(theNamesFile);
                     fsec.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule("Users", System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
              
-                    System.IO.File.SetAccessControl(theFile2, fsec);
+                    System.IO.File.SetAccessControl(theNamesFile, fsec);
                 }
                 catch (PlatformNotSupportedException) { } // no Users group to grant to here
                 catch (Exception) { fs.Close(); throw; }
@@ -572,8 +570,8 @@ namespace TunerFreeMCECore
 
         public string getPlayLink(Preferences prefs)
         {
-            BBCDownloads d1 = new BBCDownloads(prefs, false);
-            return getPlayLink(d1, prefs);
+            BBCDownloads downloads = new BBCDownloads(prefs, false);
+            return getPlayLink(downloads, prefs);
             
         }
 
@@ -581,7 +579,7 @@ namespace TunerFreeMCECore
         /// Each branch except PROGRAMS, BBCLIVE and the final fallthrough rewrites ProgramLink, and
         /// some rewrite ProgramType as well, so the object holds the play link after this call.
         /// </summary>
-        public string getPlayLink(BBCDownloads d1, Preferences prefs)
+        public string getPlayLink(BBCDownloads downloads, Preferences prefs)
         {
             // Audio-described and signed BBC channels always use the Flash page, whatever bbc_type
             // says.
@@ -596,7 +594,7 @@ namespace TunerFreeMCECore
             }
             else if (ProgramProvider == "BBC" && prefs.bbc_type == "WMV")
             {
-                ProgramLink = d1.getDownloadLink(ProgramId);
+                ProgramLink = downloads.getDownloadLink(ProgramId);
                 // An empty download link falls back to the Flash player page and changes the type
                 // to match.
                 if (ProgramLink == "")
@@ -609,8 +607,8 @@ namespace TunerFreeMCECore
             }
             else if (ProgramProvider == "HULU")
             {
-                HuluTranslator hd = new HuluTranslator(prefs);
-                string sendId = hd.getEmbedCode(ProgramId);
+                HuluTranslator hulu = new HuluTranslator(prefs);
+                string sendId = hulu.getEmbedCode(ProgramId);
 
                 ProgramLink = prefs.installedDirectory + "HuluPlayer.htm?id=" + sendId + "&provider=" + ProgramProvider + "&title="
                     + System.Web.HttpUtility.UrlEncode(this.ProgramName, System.Text.Encoding.UTF8) + "&episode=" + System.Web.HttpUtility.UrlEncode(this.ProgramEpisode, System.Text.Encoding.UTF8);

@@ -10,7 +10,7 @@ namespace TunerFreeMCEService
 	/// </summary>
 	public class TunerFreeMCEService : System.ServiceProcess.ServiceBase
 	{
-        private System.Timers.Timer t1 = new System.Timers.Timer();
+        private System.Timers.Timer timer = new System.Timers.Timer();
         private Preferences prefs = new Preferences();
         /// <summary>
         /// Held by the run in progress, so a tick that comes during it is skipped.
@@ -39,18 +39,18 @@ namespace TunerFreeMCEService
             // back to one hour and still ticks, letting a later tick pick up a changed setting.
             if (prefs.getCacheInterval() > 0)
             {
-                t1.Interval = prefs.getCacheInterval();
+                timer.Interval = prefs.getCacheInterval();
                 LogToFile("Caching is on");
             }
             else
             {
-                t1.Interval = 3600000; //1 hr
+                timer.Interval = 3600000; //1 hr
             }
-            t1.AutoReset = true;
+            timer.AutoReset = true;
             // Timers.Timer raises Elapsed on a thread-pool thread, so a tick can come while a slow
             // run is still going; OnTick skips it.
-            t1.Elapsed += new System.Timers.ElapsedEventHandler(OnTick);
-            t1.Enabled = true;
+            timer.Elapsed += new System.Timers.ElapsedEventHandler(OnTick);
+            timer.Enabled = true;
 		}
 
 		// When the Service stops
@@ -58,7 +58,7 @@ namespace TunerFreeMCEService
 		{
             LogToFile("Stopping Cache Service");
             // Disabling only stops further ticks; a run already in progress keeps going.
-            t1.Enabled = false;
+            timer.Enabled = false;
 		}
 
         // Time to do something
@@ -76,21 +76,21 @@ namespace TunerFreeMCEService
                 // without a restart.
                 if (prefs.getCacheInterval() <= 0)
                 {
-                    t1.Interval = 3600000;
+                    timer.Interval = 3600000;
                     LogToFile("Caching is off");
                 }
                 else
                 {
-                    t1.Interval = prefs.getCacheInterval();
+                    timer.Interval = prefs.getCacheInterval();
 
-                    System.IO.FileInfo filePreferences;
+                    System.IO.FileInfo logFileInfo;
                     // The log is checked here rather than in LogToFile, so it can grow past the
                     // limit between ticks. Once it exceeds 1,000,000 bytes it is deleted outright,
                     // not trimmed, and the next write starts a new file.
                     if (prefs.logFile != "" && System.IO.File.Exists(prefs.logFile))
                     {
-                        filePreferences = new System.IO.FileInfo(prefs.logFile);
-                        if (filePreferences.Length > 1000000)
+                        logFileInfo = new System.IO.FileInfo(prefs.logFile);
+                        if (logFileInfo.Length > 1000000)
                         {
                             System.IO.File.Delete(prefs.logFile); // delete log file over 1 meg
                         }
@@ -133,9 +133,9 @@ namespace TunerFreeMCEService
                             LogToFile(plugins.ProcessingProgress);
                         }
                     }
-                    catch (Exception e2)
+                    catch (Exception ex)
                     {
-                        LogToFile("Loading Failed with error" + e2.ToString());
+                        LogToFile("Loading Failed with error" + ex.ToString());
                     }
 
                     if (prefs.getHulu == "1")
@@ -149,9 +149,9 @@ namespace TunerFreeMCEService
                                 LogToFile("added " + Hulu.added + ", removed " + Hulu.removed + ", total " + Hulu.total);
                             }
                         }
-                        catch (Exception ex2)
+                        catch (Exception ex)
                         {
-                            LogToFile("Loading Failed with error" + ex2.ToString());
+                            LogToFile("Loading Failed with error" + ex.ToString());
                         }
                     }
 
@@ -166,9 +166,9 @@ namespace TunerFreeMCEService
                                 LogToFile("added " + iPlayerRadio.added + ", removed " + iPlayerRadio.removed + ", total " + iPlayerRadio.total);
                             }
                         }
-                        catch (Exception ex3)
+                        catch (Exception ex)
                         {
-                            LogToFile("Loading Failed with error" + ex3.ToString());
+                            LogToFile("Loading Failed with error" + ex.ToString());
                         }
                     }
 
@@ -183,9 +183,9 @@ namespace TunerFreeMCEService
                                 LogToFile("added " + iPlayer.added + ", removed " + iPlayer.removed + ", total " + iPlayer.total);
                             }
                         }
-                        catch (Exception ex4)
+                        catch (Exception ex)
                         {
-                            LogToFile("Loading Failed with error" + ex4.ToString());
+                            LogToFile("Loading Failed with error" + ex.ToString());
                         }
                     }
 
@@ -203,9 +203,9 @@ namespace TunerFreeMCEService
                                 LogToFile("added " + ITV.added + ", removed " + ITV.removed + ", total " + ITV.total);
                             }
                         }
-                        catch (Exception ex5)
+                        catch (Exception ex)
                         {
-                            LogToFile("Loading Failed with error" + ex5.ToString());
+                            LogToFile("Loading Failed with error" + ex.ToString());
                         }
                     }
 
@@ -220,9 +220,9 @@ namespace TunerFreeMCEService
                                 LogToFile("added " + C4.added + ", removed " + C4.removed + ", total " + C4.total);
                             }
                         }
-                        catch (Exception ex6)
+                        catch (Exception ex)
                         {
-                            LogToFile("Loading Failed with error" + ex6.ToString());
+                            LogToFile("Loading Failed with error" + ex.ToString());
                         }
                     }
 
@@ -237,9 +237,9 @@ namespace TunerFreeMCEService
                                 LogToFile("added " + MSN.added + ", removed " + MSN.removed + ", total " + MSN.total);
                             }
                         }
-                        catch (Exception ex7)
+                        catch (Exception ex)
                         {
-                            LogToFile("Loading Failed with error" + ex7.ToString());
+                            LogToFile("Loading Failed with error" + ex.ToString());
                         }
                     }
 
@@ -254,9 +254,9 @@ namespace TunerFreeMCEService
                                 LogToFile("added " + Five.added + ", removed " + Five.removed + ", total " + Five.total);
                             }
                         }
-                        catch (Exception ex8)
+                        catch (Exception ex)
                         {
-                            LogToFile("Loading Failed with error" + ex8.ToString());
+                            LogToFile("Loading Failed with error" + ex.ToString());
                         }
                     }
 
@@ -272,17 +272,17 @@ namespace TunerFreeMCEService
                     {
                         prefs.getLatestResolutions(true);
                     }
-                    catch (Exception ex9)
+                    catch (Exception ex)
                     {
-                        LogToFile("Resolution Failed with error" + ex9.ToString());
+                        LogToFile("Resolution Failed with error" + ex.ToString());
                     }
                 }
             }
-            catch (Exception exm)
+            catch (Exception ex)
             {
                 // Any error outside the per-source blocks is logged and swallowed, so the timer
                 // thread never throws and the next tick still fires.
-                LogToFile(exm.ToString());
+                LogToFile(ex.ToString());
             }
             finally
             {
